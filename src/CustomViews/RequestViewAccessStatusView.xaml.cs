@@ -1,0 +1,15 @@
+using LantaVia.ApiService.NetworkModels;
+
+namespace LantaVia.CustomViews;
+
+public partial class RequestViewAccessStatusView : ContentView
+{
+    /// <summary>
+    /// Set BindingContext to a CourseItemExpiryExtensionStatus, the type the compiled XAML bindings
+    /// expect.
+    /// </summary>
+    public RequestViewAccessStatusView()
+    {
+        InitializeComponent();
+    }
+}

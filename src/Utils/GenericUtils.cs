@@ -1,0 +1,40 @@
+using System.Diagnostics;
+using LantaVia.Constants;
+
+namespace LantaVia.Utils
+{
+    public class GenericUtils
+    {
+        /// <summary>
+        /// Kills every viewer and player process, but only the first live-class process whose name
+        /// contains the constant. The first failure stops the rest.
+        /// </summary>
+        public static void CloseChildProcesses()
+        {
+            try {
+                Process[] viewerProcesses = Process.GetProcessesByName(AppConstants.VIEWER_NAME);
+                if(viewerProcesses.Length > 0){
+                    foreach(Process process in viewerProcesses){
+                        process.Kill();
+                    }
+                }
+                Process[] playerProcesses = Process.GetProcessesByName(AppConstants.PLAYER_NAME);
+                if(playerProcesses.Length > 0)
+                {
+                    foreach (Process process in playerProcesses){
+                        process.Kill();
+                    }
+                }
+                var processes = Process.GetProcesses();
+                var liveClassLaunchers = processes.Where(e => e.ProcessName.Contains(AppConstants.LIVE_CLASS_NAME)).ToArray();
+                if(liveClassLaunchers.Length > 0)
+                {
+                    liveClassLaunchers.First().Kill();
+                }
+            }catch(Exception e)
+            {
+                Console.Write(e.Message);
+            }
+        }
+    }
+}

@@ -75,3 +75,13 @@ public class DownloadProgressChangedEventsArgs : EventArgs
         this.Bytes = bytes;
     }
 }
+
+/// <summary>
+/// Downloads one file from a list of mirror addresses.
+/// </summary>
+public interface ISingleFileDownloader : IFileDownloader { }
+
+/// <summary>
+/// Downloads a video as many chunks in parallel.
+/// </summary>
+public interface IMultiFileDownloader : IFileDownloader { }

@@ -1,9 +1,6 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using Microsoft.Maui.Networking;
-using Microsoft.UI.Xaml;
-using Microsoft.UI;
-using Microsoft.UI.Input;
 
 namespace LantaVia.Extenstions;
 

@@ -1,8 +1,5 @@
 using System.Net.NetworkInformation;
 using Microsoft.Maui.Networking;
-using Microsoft.UI.Xaml;
-using Microsoft.UI;
-using Microsoft.UI.Input;
 
 namespace LantaVia.Extenstions;
 

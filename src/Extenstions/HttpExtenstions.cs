@@ -6,7 +6,9 @@ using Microsoft.Maui.Graphics;
 using LantaVia.ApiService.NetworkServices;
 using LantaVia.Factory;
 using LantaVia.Storage.Db;
+#if WINDOWS
 using Microsoft.UI;
+#endif
 
 namespace LantaVia.Extenstions;
 
@@ -42,7 +44,7 @@ DatabaseFactory factory)
         var response = await authService.GetPersonalInfo();
         var userInfo = response.Data;
         var result = false;
-        if (userInfo != null && db != null && response.Status == ApiService.Constants.StatusCode.Ok)
+        if (userInfo != null && db != null && response.Status == ApiService.NetworkModels.Status.Success)
         {
             if (userInfo?.personal_info != null &&
                 userInfo?.personal_info.mobile != null &&
@@ -157,6 +159,7 @@ DatabaseFactory factory)
     {
         // Completed by the Loaded handler, so the method returns only after cookies are deleted
         // and the window is closed; if Loaded never fires it never returns.
+#if WINDOWS
         var tcs = new TaskCompletionSource<bool>();
         await MainThread.InvokeOnMainThreadAsync(() =>
         {
@@ -219,6 +222,7 @@ DatabaseFactory factory)
                 Application.Current.OpenWindow(cookieWindow);
         });
         await tcs.Task;
+#endif
     }
 
     /// <summary>
@@ -385,10 +389,12 @@ DatabaseFactory factory)
             // Direct check if this element itself is a WebView.
             if (element is WebView webView)
             {
+#if WINDOWS
                 if (webView.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.WebView2 underlyingWebView)
                 {
                     underlyingWebView.Close();
                 }
+#endif
                 webView.Source = null;
             }
 

@@ -9,4 +9,17 @@ public partial class UploadZipPresignedResponse : ObservableObject
     /// </summary>
     [ObservableProperty]
     public partial string Url { get; set; }
+
+    /// <summary>
+    /// For a visit log's zip: the names of the two key files packed with the logs, and the address
+    /// the zip is put to.
+    /// </summary>
+    [ObservableProperty]
+    public partial string? ClientPrimaryKeyFileName { get; set; }
+
+    [ObservableProperty]
+    public partial string? ClientSecondaryKeyFileName { get; set; }
+
+    [ObservableProperty]
+    public partial string? ClientPreSignedZipFileUrl { get; set; }
 }

@@ -1,6 +1,4 @@
 using Microsoft.Maui.Handlers;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
 using CollectionViewHandler = Microsoft.Maui.Controls.Handlers.Items.CollectionViewHandler;
 
 

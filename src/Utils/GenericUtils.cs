@@ -6,6 +6,12 @@ namespace LantaVia.Utils
     public class GenericUtils
     {
         /// <summary>
+        /// Where the app writes its log files, and the app's own data folder.
+        /// </summary>
+        public static string BaseLogsDirPath => FileSystem.Current.AppDataDirectory;
+        public static string MainAppDir => FileSystem.Current.AppDataDirectory;
+
+        /// <summary>
         /// Kills every viewer and player process, but only the first live-class process whose name
         /// contains the constant. The first failure stops the rest.
         /// </summary>

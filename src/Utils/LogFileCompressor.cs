@@ -275,5 +275,48 @@ namespace LantaVia.Utils
                 });    
             }
         }
-    }
+    
+        /// <summary>
+        /// Zips the newest logs of the folder with the key data written under both key file names,
+        /// next to the logs. Returns the zip's path, or an empty string when it could not be made.
+        /// </summary>
+        public async Task<string> Compress(string logsDir, StringContent keyData, string primaryKeyFileName, string secondaryKeyFileName)
+        {
+            string zipPath = Path.Combine(logsDir, $"log_upload_{DateTime.Now:yyyy-MM-dd_HH.mm.ss}.zip");
+            try
+            {
+                var keyBytes = await keyData.ReadAsByteArrayAsync();
+                if (File.Exists(zipPath))
+                    File.Delete(zipPath);
+                using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+                foreach (var filePath in GetLatestLogFiles(logsDir, 10))
+                {
+                    using var entryStream = zip.CreateEntry(Path.GetFileName(filePath)).Open();
+                    using var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    await fileStream.CopyToAsync(entryStream);
+                }
+                foreach (var keyFileName in new[] { primaryKeyFileName, secondaryKeyFileName })
+                {
+                    using var entryStream = zip.CreateEntry(keyFileName).Open();
+                    await entryStream.WriteAsync(keyBytes);
+                }
+                return zipPath;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+                return string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// Deletes an uploaded zip, but only one inside the app's own folder.
+        /// </summary>
+        public Task DeleteZipAfterUpload(string zipPath, string mainAppDir)
+        {
+            if (Path.GetFullPath(zipPath).StartsWith(Path.GetFullPath(mainAppDir)) && File.Exists(zipPath))
+                File.Delete(zipPath);
+            return Task.CompletedTask;
+        }
+}
 }

@@ -383,7 +383,7 @@ namespace LantaVia.Utils
                     {
                         // The input bytes are passed straight through; ms is unused. On failure
                         // the unchanged input is returned instead of throwing.
-                        return await PdfRasterizer.RasterizeOnlyFirstAndLastPageOfPdf(inputPdfbytes);
+                        return await RasterizeFirstAndLastPageAsync(inputPdfbytes);
                     }
                 }
                 catch (Exception ex)

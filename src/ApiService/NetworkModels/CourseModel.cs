@@ -73,7 +73,7 @@ namespace LantaVia.ApiService.NetworkModels
 
         [JsonProperty("tab_list")]
         [ObservableProperty]
-        public List<TabList> tab_list;
+        public List<TabModel> tab_list;
 
         /// <summary>
         /// Nullable because the JSON may omit this field; null means no limit was sent, which

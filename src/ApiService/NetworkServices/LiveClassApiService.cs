@@ -27,7 +27,7 @@ public class LiveClassApiService
     public async Task<Resource<LiveClassList>> GetLiveClassesList(string? id = null)
     {
         // Empty list handed to every Error result, so callers always get a non-null list.
-        LiveClassList list = [];
+        LiveClassList list = new() { Live_class_list = [] };
         try
         {
             // A null id fetches all classes; any other value, even empty, is sent as the course_id

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using Microsoft.Extensions.Logging;
 using LantaVia.ApiService.NetworkModels;
+using LantaVia.Models;
 using LantaVia.Extenstions;
 using LantaVia.Storage;
 using LantaVia.Utils;

@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using LantaVia.ApiService.NetworkModels;
+using LantaVia.Models;
 using LantaVia.Extenstions;
 
 namespace LantaVia.ApiService.NetworkServices;
@@ -276,6 +277,62 @@ public class UserLogApiService
         catch (Exception ex)
         {
             return Resource<bool>.Error(false, ex.Message);
+        }
+    }
+    /// <summary>
+    /// Records a visit log on the server.
+    /// </summary>
+    public Task<Resource<GenericSuccessResponse>> PostUserLog(UserLog userLog) =>
+        SendUserLog(client.PostAsJsonAsync("user-log/", userLog));
+
+    /// <summary>
+    /// Updates the visit log with this id, for example its upload status.
+    /// </summary>
+    public Task<Resource<GenericSuccessResponse>> PutUserLog(string userLogDetailId, UserLog userLog) =>
+        SendUserLog(client.PutAsJsonAsync($"user-log/{userLogDetailId}/", userLog));
+
+    /// <summary>
+    /// Asks where the zipped logs of the visit log with this id are to be put.
+    /// </summary>
+    public async Task<Resource<UploadZipPresignedResponse>> GetUserLogUploadUrl(string userLogDetailId, UploadZipRequest request)
+    {
+        var responseData = new UploadZipPresignedResponse();
+        try
+        {
+            var result = await client.PostAsJsonAsync($"user-log/{userLogDetailId}/upload-url/", request);
+            if (result.IsSuccessStatusCode)
+            {
+                var response = await result.Content.ReadFromJsonAsync<UploadZipPresignedResponse>();
+                return response is not null ? Resource<UploadZipPresignedResponse>.Success(response) : Resource<UploadZipPresignedResponse>.Error(responseData, "some error");
+            }
+            var error = await result.Content.ReadFromJsonAsync<ErrorResponse>() ?? new ErrorResponse();
+            await error.HandlePreconditionFailed();
+            return Resource<UploadZipPresignedResponse>.Error(responseData, result.GetLogoutMessage(error.Error_description?.FirstOrDefault() ?? "something went wrong"));
+        }
+        catch (Exception ex)
+        {
+            return Resource<UploadZipPresignedResponse>.Error(responseData, ex.Message.ModifyServerError());
+        }
+    }
+
+    private static async Task<Resource<GenericSuccessResponse>> SendUserLog(Task<HttpResponseMessage> send)
+    {
+        var responseData = new GenericSuccessResponse();
+        try
+        {
+            var result = await send;
+            if (result.IsSuccessStatusCode)
+            {
+                var response = await result.Content.ReadFromJsonAsync<GenericSuccessResponse>();
+                return response is not null ? Resource<GenericSuccessResponse>.Success(response) : Resource<GenericSuccessResponse>.Error(responseData, "some error");
+            }
+            var error = await result.Content.ReadFromJsonAsync<ErrorResponse>() ?? new ErrorResponse();
+            await error.HandlePreconditionFailed();
+            return Resource<GenericSuccessResponse>.Error(responseData, result.GetLogoutMessage(error.Error_description?.FirstOrDefault() ?? "something went wrong"));
+        }
+        catch (Exception ex)
+        {
+            return Resource<GenericSuccessResponse>.Error(responseData, ex.Message.ModifyServerError());
         }
     }
 }

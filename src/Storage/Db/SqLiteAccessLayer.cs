@@ -36,6 +36,8 @@ namespace LantaVia.Storage.Db
             string databasePath = Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix.db");
             // Pooling keeps the file handle between the many short-lived connections opened below.
             _connectionString = $"Data Source={databasePath};Pooling=true;";
+            // Columns such as username_type are read into properties such as UsernameType.
+            DefaultTypeMap.MatchNamesWithUnderscores = true;
             // Runs synchronously in the constructor; if table creation fails, only a warning is
             // logged and later queries fail inside their own catch blocks.
             InitializeDatabase();

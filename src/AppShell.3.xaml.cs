@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Layouts;
 using LantaVia.ViewSpecificModels;
 
 namespace LantaVia;

@@ -12,12 +12,6 @@ using LantaVia.ViewModels;
 using LantaVia.ViewSpecificModels;
 using LantaVia.Views.CorePages;
 using LantaVia.Views.CorePages.CourseDetails;
-using LantaVia.Views.CorePages.DownloadedCourses;
-using LantaVia.Views.CorePages.DownloadedCourses.Courses;
-using LantaVia.Views.CorePages.SearchedCourses;
-using LantaVia.Views.CorePages.Subjects;
-using LantaVia.Views.Settings.AppInfo;
-using LantaVia.Views.Settings.AppInfo.FaqDetails;
 
 namespace LantaVia;
 

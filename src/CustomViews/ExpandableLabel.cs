@@ -1,11 +1,8 @@
 using System;
-using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Extensions;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using System.Threading.Tasks;
 using Microsoft.Maui.Layouts;
-using CommunityToolkit.Maui.Markup;
 using CommunityToolkit.Maui.Views;
 
 namespace LantaVia.CustomViews

@@ -1,4 +1,4 @@
-using static LantaVia.Views.CorePages.CourseDetails;
+using static LantaVia.Views.CorePages.CourseDetails.CourseDetails;
 
 namespace LantaVia.Factory;
 

@@ -1,11 +1,9 @@
 using CommunityToolkit.Maui.Views;
 using FFImageLoading;
-using FFImageLoading.Extensions;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Networking;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.Extenstions;
-using LantaVia.Services;
 using LantaVia.ViewModels;
 using WindowsAPICodePack.Dialogs;
 

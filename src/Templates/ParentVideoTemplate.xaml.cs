@@ -1,5 +1,4 @@
 using LantaVia.ApiService.NetworkModels;
-using LantaVia.Helpers;
 
 namespace LantaVia.Templates;
 

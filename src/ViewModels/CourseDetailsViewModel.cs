@@ -11,15 +11,13 @@ using LantaVia.ApiService.NetworkServices;
 using LantaVia.DownloadingSytem;
 using LantaVia.Extenstions;
 using LantaVia.Factory;
-using LantaVia.Service;
 using LantaVia.Storage;
 using LantaVia.Storage.Db;
 using LantaVia.Utils;
 using LantaVia.ViewModels.FunctionalityInterfaces;
 using LantaVia.Views;
-using LantaVia.Views.popups;
-using LantaVia.MediaServices.AppLauncher;
 using LantaVia.Storage.OnlyDbModels;
+using LantaVia.Models;
 using static Downloader.DownloadService;
 using DownloadStatus = Downloader.DownloadStatus;
 

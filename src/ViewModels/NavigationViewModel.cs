@@ -7,7 +7,6 @@ using LantaVia.ApiService.NetworkServices;
 using LantaVia.Config;
 using LantaVia.Constants;
 using LantaVia.Extenstions;
-using LantaVia.Services;
 using LantaVia.Storage;
 using LantaVia.Utils;
 using LantaVia.ViewSpecificModels;

@@ -4,9 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using LantaVia.ApiService;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.ApiService.NetworkServices;
-using LantaVia.BasicUiModels;
 using LantaVia.Constants;
-using LantaVia.Services;
 using LantaVia.Utils;
 using LantaVia.Views;
 

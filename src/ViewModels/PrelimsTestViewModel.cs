@@ -1,12 +1,10 @@
 using System;
-using CommunityToolkit.Maui.Markup;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.ApiService.NetworkServices;
 using LantaVia.Constants;
 using LantaVia.Extenstions;
-using LantaVia.Logging;
 using LantaVia.Storage;
 using LantaVia.Utils;
 

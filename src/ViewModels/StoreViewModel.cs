@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
-using LantaVia.Logging;
 using LantaVia.Utils;
 using LantaVia.Storage;
-using LantaVia.Device;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.Constants;
 namespace LantaVia.ViewModels;

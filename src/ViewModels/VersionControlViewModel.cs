@@ -4,7 +4,6 @@ using LantaVia.Constants;
 using LantaVia.Factory;
 using LantaVia.ApiService.NetworkServices;
 using Microsoft.Extensions.Logging;
-using LantaVia.Logging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.ApplicationModel;

@@ -1,5 +1,4 @@
 using LantaVia.Config;
-using LantaVia.SiteUtils;
 using LantaVia.ViewModels;
 using Microsoft.Maui.Graphics;
 using LantaVia.Constants;

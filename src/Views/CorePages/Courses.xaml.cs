@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Markup;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui;
@@ -12,12 +11,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using LantaVia.Handlers;
 using LantaVia.Models;
-using LantaVia.Services;
 using LantaVia.Utils;
 using LantaVia.ViewModels;
-using LantaVia.ViewModels.CorePages;
 using Application = Microsoft.Maui.Controls.Application;
 using Color = Microsoft.Maui.Graphics.Color;
 using Colors = Microsoft.Maui.Graphics.Colors;

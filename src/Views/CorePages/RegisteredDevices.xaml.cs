@@ -1,8 +1,5 @@
 using LantaVia.ApiService.NetworkModels;
-using LantaVia.View.CorePages.ViewModels;
 using LantaVia.Constants;
-using LantaVia.Utils.NetworkUtils;
-using LantaVia.Views.Components;
 
 namespace LantaVia.Views.CorePages;
 

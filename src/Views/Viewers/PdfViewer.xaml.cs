@@ -1,4 +1,3 @@
-using LantaVia.SiteUtils;
 using System.Diagnostics.CodeAnalysis;
 
 namespace LantaVia.Views.Viewers;

@@ -1,7 +1,7 @@
+using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.CustomViews;
-using LantaVia.Dialogues;
 using LantaVia.Storage;
 using LantaVia.Templates;
 using LantaVia.Utils;

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Markup;
 using Microsoft.Extensions.DependencyInjection;
 using LantaVia.CustomViews;
 using LantaVia.Utils;

@@ -1,0 +1,14 @@
+using CommunityToolkit.Maui.Views;
+
+namespace LantaVia.Popups;
+
+/// <summary>
+/// Shown while a request runs; it can't be dismissed by tapping outside.
+/// </summary>
+public partial class PleaseWaitDialog : Popup
+{
+    public PleaseWaitDialog()
+    {
+        InitializeComponent();
+    }
+}

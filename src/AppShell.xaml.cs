@@ -25,6 +25,11 @@ public partial class AppShell : Shell
 	private LogFileCompressor logFileCompressor;
 	private IUserInfoContainer userInfoContainer;
 	private PleaseWaitDialog pleaseWaitDialog;
+	/// <summary>
+	/// Loading is true while the config refresh runs; defaultValue turns true after the first
+	/// visit log; IsUploading is true while the log zip is being put.
+	/// </summary>
+	private bool Loading, defaultValue, IsUploading;
 	public AppShell(NavigationViewModel viewModel, LoginAndAuthService service, Factory.DatabaseFactory db, ISmallDataStorage store, LogFileCompressor logFileCompressor,IUserInfoContainer userInfoContainer, UserLogApiService userLogApiService)
 	{
 		InitializeComponent();
@@ -58,8 +63,8 @@ public partial class AppShell : Shell
             {
             UserLog userLog = new UserLog()
             {
-                UserEmail = userInfo.UserEmailId!,
-                LogGeneratedBy = userInfo.UserEmailId!,
+                UserEmail = userInfo.personal_info.email!,
+                LogGeneratedBy = userInfo.personal_info.email!,
                 UserLogDetailId = DateTime.Now.ToString("yyyyMMddHHmmss"),
                 UserLogStatus = (int)LogStatus.Pending,
                 ActionPerformedOn = "",
@@ -77,7 +82,7 @@ public partial class AppShell : Shell
             // The presigned URL is requested with the same id as the log just posted, so the
             // server can link the uploaded zip to that log entry.
             presignedurl = await userLogApiService.GetUserLogUploadUrl(userLog.UserLogDetailId, uploadZipRequest);
-            if (presignedurl.Status is Resource.ResourceStatus.Success)
+            if (presignedurl.Status is Status.Success)
             {
                 string json = JsonConvert.SerializeObject(new { Hello = "I am Client App Log File Primary Key." });
 
@@ -95,8 +100,8 @@ public partial class AppShell : Shell
                     // IsUploading stays true only for the duration of the PUT and cleanup. If
                     // PutLogFile throws, it is never reset.
                     IsUploading = true;
-                    uploaded = await userLogApiService.PutLogFile(presignedurl.Data.ClientPreSignedZipFileUrl!, filepath);
-                    if (uploaded.Status is Resource.ResourceStatus.Success)
+                    uploaded = await userLogApiService.UploadLogFiles(filepath, presignedurl.Data.ClientPreSignedZipFileUrl!);
+                    if (uploaded.Status is Status.Success)
                     {
                         // The zip is deleted only after a successful upload, so a failed upload
                         // leaves the file on disk.
@@ -109,11 +114,11 @@ public partial class AppShell : Shell
                 // A Success entry is posted only if that update is accepted.
                 userLog.UserLogStatus = (int)LogStatus.Active;
                 uploadStatus = await userLogApiService.PutUserLog(userLog.UserLogDetailId,userLog);
-                if(uploadStatus.Status is Resource.ResourceStatus.Success)
+                if(uploadStatus.Status is Status.Success)
                 {
                     userLog.UserLogStatus = (int)LogStatus.Success;
                     userLog.ActionPerformedOn = "";
-                    userLog.UserEmail = userInfo.UserEmailId!;
+                    userLog.UserEmail = userInfo.personal_info.email!;
                     var resourcee = await userLogApiService.PostUserLog(userLog);
                 }
             }
@@ -122,9 +127,11 @@ public partial class AppShell : Shell
             {
                 // GetSupportCoursesConfig runs on the dispatcher, and its result decides whether
                 // the config is refreshed behind the wait dialog.
-                if (await Dispatcher.DispatchAsync(async () => { return await viewModel.CurrentConfig.GetSupportCoursesConfig(); }))
+                if (await Dispatcher.DispatchAsync(async () => { return await viewModel.AppConfig.GetSupportCoursesConfig(); }))
                 {
+                    Loading = true;
                     await viewModel.RefreshConfig(this.pleaseWaitDialog);
+                    Loading = false;
                 }
             }
         }
@@ -136,7 +143,7 @@ public partial class AppShell : Shell
     {
         var dbInstance = await db.GetDatabaseInstance();
         Resource<GenericSuccessResponse> response = await service.Logout();
-        if(response.Status is Resource.ResourceStatus.Success)
+        if(response.Status is Status.Success)
         {
             try
             {
@@ -187,6 +194,9 @@ public partial class AppShell : Shell
     {
 
         base.OnNavigated(args);
+        // Sign-in pages turn the sidebar off; any other page turns it back on.
+        if (CurrentPage is not MainPage and not OtpPage)
+            FlyoutBehavior = FlyoutBehavior.Flyout;
         RemoveExtraOptions();
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using LantaVia.ApiService;
 using LantaVia.ApiService.NetworkModels;
@@ -7,6 +8,7 @@ using LantaVia.ApiService.NetworkServices;
 using LantaVia.Config;
 using LantaVia.Constants;
 using LantaVia.Extenstions;
+using LantaVia.Popups;
 using LantaVia.Storage;
 using LantaVia.Utils;
 using LantaVia.ViewSpecificModels;
@@ -29,13 +31,34 @@ public partial class NavigationViewModel : ObservableObject
     public string? appVersion = "251203";
 
     public NavigationViewModel(LatencyChecker latencyChecker, ServerLogger serverLogger,
-        LogFileCompressor logFileCompressor, UserLogApiService logApiService, ISmallDataStorage smallDataStorage)
+        LogFileCompressor logFileCompressor, UserLogApiService logApiService, ISmallDataStorage smallDataStorage, LoginAndAuthService authService)
     {
+        this.authService = authService;
         this.latencyChecker = latencyChecker;
         this.serverLogger = serverLogger;
         this.logFileCompressor = logFileCompressor;
         this.logApiService = logApiService;
         this.smallStorage = smallDataStorage;
+    }
+
+    private readonly LoginAndAuthService authService;
+
+    /// <summary>
+    /// Fetches the user's profile, and with it the feature flags and mirrors, again behind the
+    /// wait dialog; the config counts as refreshed once that succeeds.
+    /// </summary>
+    public async Task RefreshConfig(PleaseWaitDialog pleaseWaitDialog)
+    {
+        Shell.Current.CurrentPage.ShowPopup(pleaseWaitDialog);
+        try
+        {
+            if ((await authService.GetPersonalInfo()).Status == Status.Success)
+                AppConfig!.LastRefreshed = DateTime.Now;
+        }
+        finally
+        {
+            pleaseWaitDialog.Close();
+        }
     }
 
     public async Task SendLogToServer(IUserInfoContainer infoContainer)
@@ -90,10 +113,10 @@ public partial class NavigationViewModel : ObservableObject
 
                     var presignedUrl = await logApiService.GetFileUploadPresignedUrl();
 
-                    if (presignedUrl != null && presignedUrl.Data != null && presignedUrl.Status == ResultState.Success)
+                    if (presignedUrl != null && presignedUrl.Data != null && presignedUrl.Status == Status.Success)
                     {
                         var sentResult = await logApiService.UploadLogFiles(path, presignedUrl.Data.Url);
-                        if (sentResult.Status == ResultState.Success)
+                        if (sentResult.Status == Status.Success)
                         {
                             // The send time is stored only on success, so a failed upload is
                             // retried on the next navigation instead of waiting a full interval.

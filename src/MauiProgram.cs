@@ -1,0 +1,62 @@
+using CommunityToolkit.Maui;
+using Syncfusion.Maui.Toolkit.Hosting;
+using LantaVia.ApiService;
+using LantaVia.ApiService.NetworkServices;
+using LantaVia.DownloadingSystem;
+using LantaVia.DownloadingSytem;
+using LantaVia.Factory;
+using LantaVia.Storage;
+using LantaVia.Storage.OnlyDbModels;
+using LantaVia.Utils;
+using LantaVia.ViewModels;
+using LantaVia.Views;
+using LantaVia.Views.CorePages;
+
+namespace LantaVia;
+
+/// <summary>
+/// Builds the app: MAUI with its two toolkits, and every service, view model, page and popup
+/// that is injected. Services hold shared state and are single; pages and their view models are
+/// new each time. A host may add its own registrations just before the app is built.
+/// </summary>
+public static class MauiProgram
+{
+    public static MauiApp CreateMauiApp(Action<MauiAppBuilder>? configure = null)
+    {
+        var builder = MauiApp.CreateBuilder();
+        builder
+            .UseMauiApp<App>()
+            .UseMauiCommunityToolkit()
+            .ConfigureSyncfusionToolkit();
+
+        var services = builder.Services;
+        services.AddSingleton<ISmallDataStorage, SecureSmallDataStorage>();
+        services.AddSingleton<IUserInfoContainer, UserInfoContainer>();
+        services.AddSingleton<SqLiteToModelsMapper>();
+        services.AddSingleton<DatabaseFactory>();
+        services.AddSingleton<UniqueIdHelper>();
+        services.AddSingleton<LoginAndAuthService>();
+        services.AddSingleton<HomePageApiService>();
+        services.AddSingleton<UserLogApiService>();
+        services.AddSingleton<CourseApiService>();
+        services.AddSingleton<LiveClassApiService>();
+        services.AddSingleton<ServerLogger>();
+        services.AddSingleton<LatencyChecker>();
+        services.AddSingleton<LogFileCompressor>();
+        services.AddSingleton<IPlatformStorage, PlatformStorage>();
+        services.AddSingleton<ChunkBasedMetadataDecryptor>();
+        services.AddTransient<ISingleFileDownloader, SingleFileDownloader>();
+        services.AddTransient<IMultiFileDownloader, ChunksDownloader>();
+
+        services.AddSingleton<NavigationViewModel>();
+        services.AddSingleton<AppShell>();
+        services.AddTransient<LoginAuthViewModel>();
+        services.AddTransient<OtpValidationViewModel>();
+        services.AddTransient<MainPage>();
+        services.AddTransient<OtpPage>();
+        services.AddTransient<Logout>();
+
+        configure?.Invoke(builder);
+        return builder.Build();
+    }
+}

@@ -53,7 +53,7 @@ namespace LantaVia
                             // Support opens only when a support URL is present; otherwise the
                             // fallback contact message is shown instead of launching an empty
                             // address.
-                            if (userInfo != null && userInfo.personal_info?.support_url != null)
+                            if (userInfo != null && !string.IsNullOrEmpty(userInfo.personal_info?.support_url))
                             {
                                 await Browser.Default.OpenAsync(userInfo?.personal_info?.support_url ?? "",
                                     BrowserLaunchMode.SystemPreferred);
@@ -75,7 +75,7 @@ namespace LantaVia
                         else
                         {
                             var userInfo = userInfoContainer.getUserInfo();
-                            if (userInfo is not null && userInfo.personal_info?.faq_url != null)
+                            if (userInfo is not null && !string.IsNullOrEmpty(userInfo.personal_info?.faq_url))
                             {
                                 await Browser.Default.OpenAsync(userInfo.personal_info?.faq_url ?? "",
                                     BrowserLaunchMode.SystemPreferred);
@@ -166,6 +166,7 @@ namespace LantaVia
                             }
                             catch (Exception ex)
                             {
+                                pleaseWaitDialog?.Close();
                                 await Shell.Current.DisplayAlert("Error", ex.Message, "OK");
                             }
                         }

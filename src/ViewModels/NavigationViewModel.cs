@@ -314,6 +314,14 @@ public partial class NavigationViewModel : ObservableObject
         },
         new SidebarItems()
         {
+            Route = "//DownloadLogs",
+            Title = "Download Logs",
+            ImageName = "download_white_outline.png",
+            SelectedImage = "download_white_outline.png",
+            UnselectedImage = "download_white_outline.png"
+        },
+        new SidebarItems()
+        {
             Route = "//UploadLogs",
             Title = "Upload Logs",
             ImageName = "download_white_outline.png",

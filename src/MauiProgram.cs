@@ -1,4 +1,5 @@
 using CommunityToolkit.Maui;
+using Microsoft.Extensions.Logging;
 using Syncfusion.Maui.Toolkit.Hosting;
 using LantaVia.ApiService;
 using LantaVia.ApiService.NetworkServices;
@@ -57,6 +58,9 @@ public static class MauiProgram
         services.AddTransient<Logout>();
 
         configure?.Invoke(builder);
-        return builder.Build();
+        var app = builder.Build();
+        // The app's logs go to dated text files in its data folder, where the log zips take them from.
+        app.Services.GetRequiredService<ILoggerFactory>().AddFile(Path.Combine(FileSystem.Current.AppDataDirectory, "log-{Date}.txt"));
+        return app;
     }
 }

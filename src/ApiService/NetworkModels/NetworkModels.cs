@@ -170,6 +170,17 @@ public record class RegisterDeviceModel(string device_name, string device_id)
     public string device_id { get; init; } = device_id;
 } 
 
+/// <summary>
+/// The flags a device change sets; a flag left null is not sent.
+/// </summary>
+public record class UpdateDeviceInfo(bool? Is_active = null, bool? Is_registered = null);
+
+/// <summary>
+/// A change to one device: its id, the name of the flag changed (type), the new flags and the
+/// caller's key. Only the id and the flags reach the server.
+/// </summary>
+public record class ModifyDevice(string DeviceId, string type, UpdateDeviceInfo Info, string key);
+
 public class RegisteredDevicesList
 {
     public Device[] devices {  get; set; }

@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.Models;
@@ -203,6 +205,37 @@ public class LoginAndAuthService
         }  
     }
 
+
+    public async Task<Resource<GenericSuccessResponse>> ModifyDevice(ModifyDevice request)
+    {
+        var error = new GenericSuccessResponse();
+        try
+        {
+            var res = await client.PostAsJsonAsync("devices/modify/",
+                new { device_id = request.DeviceId, request.Info.Is_active, request.Info.Is_registered },
+                new JsonSerializerOptions(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
+            if (res.IsSuccessStatusCode)
+            {
+                var ret = await res.Content.ReadFromJsonAsync<GenericSuccessResponse>();
+                if(ret != null){
+                    return Resource<GenericSuccessResponse>.Success(ret);
+                }
+            }
+            else
+            {
+                var response = await res.Content.ReadFromJsonAsync<ErrorResponse>();
+                var firstError = response ?? new ErrorResponse();
+                await firstError.HandlePreconditionFailed();
+                return Resource<GenericSuccessResponse>.Error(error, firstError.Error_description.First());
+            }
+            return Resource<GenericSuccessResponse>.Error(error,"some unexpected error");
+        }
+        catch (Exception e)
+        {
+            logger.LogWarning(e?.Message ?? "error while modifying device", "error while modifying device");
+            return Resource<GenericSuccessResponse>.Error(error,e?.Message?.ModifyServerError() ?? "error while modifying device");
+        }
+    }
 
     public async Task<Resource<UserInfo>> GetPersonalInfo()
     {

@@ -9,6 +9,7 @@ using LantaVia.Config;
 using LantaVia.Constants;
 using LantaVia.Extenstions;
 using LantaVia.Factory;
+using LantaVia.Models;
 using LantaVia.Popups;
 using LantaVia.Resources.Strings;
 using LantaVia.Storage;
@@ -160,6 +161,8 @@ public partial class DeviceRegistrationViewModel : ObservableObject
     // Only an explicit Error status reports failure; a null response counts as success.
     if (response?.Status == Status.Error)
     {
+        if (response.Message.ShouldMaskError() == false)
+            await Shell.Current.DisplayAlert("Warning", response.Message, "Ok");
         return false;
     }
 
@@ -280,17 +283,13 @@ public partial class DeviceRegistrationViewModel : ObservableObject
             return;
         }
 
-        // An already-open loading popup is closed and a new one is not shown; a new popup is shown
-        // only when none exists yet.
+        // An already-open loading popup is closed, then a new one is shown for this request.
         if (popup != null)
         {
             popup.Close();
         }
-        else
-        {
             popup = new();
             Shell.Current.ShowPopup(popup);
-        }
         var requestModel = new UnRegisterDevice
         {
             Device_id = RegisteredDevice.Device_id,
@@ -325,25 +324,22 @@ public partial class DeviceRegistrationViewModel : ObservableObject
     [RelayCommand]
     public async Task Logout()
     {
-
+        await ((AppShell)Shell.Current).Logout();
     }
 
     [RelayCommand]
     public async Task SwitchDevice()
     {
-        // Always switches to the first active device; First throws if ActiveDevices is empty or
-        // null.
-        var requestModel = new SwitchDeviceModel { Device_id = ActiveDevices.First().Device_id };
+        // Always switches to the first active device; with none the id is sent empty and the
+        // server's answer is shown.
+        var requestModel = new SwitchDeviceModel { Device_id = ActiveDevices?.FirstOrDefault()?.Device_id };
 
         if (popup != null)
         {
             popup.Close();
         }
-        else
-        {
             popup = new();
             Shell.Current.ShowPopup(popup);
-        }
         try
         {
             var response = await service.SwitchDevice(requestModel);
@@ -422,6 +418,18 @@ public partial class DeviceRegistrationViewModel : ObservableObject
         DeviceToDeactivate = device;
 
         Shell.Current.ShowPopup(deviceRemovalPopup);
+    }
+
+    /// <summary>
+    /// Reloads the list, then opens the removal-reason popup for the device with this id, so the
+    /// removal runs on the current list through DeactivateCurrentDevice.
+    /// </summary>
+    public async Task FetchDevices(string id)
+    {
+        await GetRegisteredDevices();
+        var device = DeviceChangeDetails?.Devices?.FirstOrDefault(e => e.Id == id);
+        if (device != null)
+            ShowDeviceDeactivationWarningDialog(device);
     }
 
     [RelayCommand]

@@ -84,5 +84,11 @@ namespace LantaVia.ApiService.NetworkModels
         [ObservableProperty]
         public string updated_on;
 
+        /// <summary>
+        /// Rows added for unused device types have no id, so only the server's own rows can be
+        /// changed.
+        /// </summary>
+        public bool isUpdateable => !string.IsNullOrEmpty(Id);
+
     }
 }

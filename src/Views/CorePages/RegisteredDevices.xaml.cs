@@ -1,15 +1,64 @@
 using LantaVia.ApiService.NetworkModels;
+using LantaVia.ApiService.NetworkServices;
 using LantaVia.Constants;
+using LantaVia.Extenstions;
+using LantaVia.ViewModels;
+using LantaVia.ViewSpecificModels;
 
 namespace LantaVia.Views.CorePages;
 
 public partial class RegisteredDevices
 {
-    public RegisteredDevices()
+    private const string IsActive = "is_active", IsRegistered = "is_registered";
+    private readonly DeviceRegistrationViewModel viewModel;
+    private readonly LoginAndAuthService service;
+    private bool registerCheckLock;
+    private CommunityToolkit.Maui.Views.Popup? shownPopup;
+
+    /// <summary>
+    /// The devices view model; the menu's REMOVE goes through it.
+    /// </summary>
+    private DeviceRegistrationViewModel Device => viewModel;
+
+    public RegisteredDevices(DeviceRegistrationViewModel viewModel, LoginAndAuthService service)
     {
         InitializeComponent();
+        this.viewModel = viewModel;
+        this.service = service;
+        BindingContext = viewModel;
+        // The device rows are made afresh for every list the view model loads, because each row's
+        // handlers keep the device they were set up for.
+        viewModel.PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName != nameof(DeviceRegistrationViewModel.DeviceChangeDetails))
+                return;
+            BindableLayout.SetItemsSource(devicesList, null);
+            BindableLayout.SetItemsSource(devicesList, viewModel.DeviceChangeDetails?.Devices);
+        };
         loadingLayout.SetLoadingState(isLoading: true);
     }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await viewModel.GetRegisteredDevices();
+        loadingLayout.SetLoadingState(isLoading: false);
+    }
+
+    /// <summary>
+    /// The row's menu button: opens the device menu for that row.
+    /// </summary>
+    private void OnDeviceMenuClicked(object sender, EventArgs e)
+    {
+        var node = (DevicesListItem)((BindableObject)sender).BindingContext;
+        ascee(sender, e, new PopupModel1(node.Is_active, node.Device_name, node.Id));
+    }
+
+    /// <summary>
+    /// The row's monitor check box: set up once it is loaded.
+    /// </summary>
+    private void OnRegisterCheckBoxLoaded(object sender, EventArgs e) =>
+        OnRegisterSwitchLoaded(sender, e, (DevicesListItem)((BindableObject)sender).BindingContext);
 
     private void ascee(object sender, EventArgs e, PopupModel1 model)
     {
@@ -82,7 +131,6 @@ public partial class RegisteredDevices
                             ),
                             key: "dev"
                         ));
-                        registerCheckLock = true;
 
                         Popup.HidePopup(this);
                     };
@@ -100,5 +148,45 @@ public partial class RegisteredDevices
                     ShowPopup(contentView);
                 };
         }
+    }
+
+    /// <summary>
+    /// Sends the change, shows the server's message when it fails, and reloads the list so every
+    /// row shows the server's state.
+    /// </summary>
+    private async Task<bool> ModifyDevice(ModifyDevice request)
+    {
+        var response = await service.ModifyDevice(request);
+        if (response.Status == Status.Error && response.Message.ShouldMaskError() == false)
+            await DisplayAlert("Warning", response.Message, "Ok");
+        await viewModel.GetRegisteredDevices();
+        return response.Status == Status.Success;
+    }
+
+    private void ShowPopup(View content)
+    {
+        shownPopup = new CommunityToolkit.Maui.Views.Popup { Content = content, CanBeDismissedByTappingOutsideOfPopup = false };
+        CommunityToolkit.Maui.Views.PopupExtensions.ShowPopup(this, shownPopup);
+    }
+
+    /// <summary>
+    /// The page's confirmation popup: a title, a message and Yes/No buttons.
+    /// </summary>
+    private static class Popup
+    {
+        public static View GetConfirmationPopupLayout(string title, string message, EventHandler confirmAction, EventHandler cancelAction)
+        {
+            var yes = new Button { Text = "Yes" };
+            yes.Clicked += confirmAction;
+            var no = new Button { Text = "No" };
+            no.Clicked += cancelAction;
+            return new VerticalStackLayout
+            {
+                Padding = 30, Spacing = 10,
+                Children = { new Label { Text = title, FontAttributes = FontAttributes.Bold }, new Label { Text = message }, new HorizontalStackLayout { Spacing = 10, Children = { yes, no } } }
+            };
+        }
+
+        public static void HidePopup(RegisteredDevices page) => page.shownPopup?.Close();
     }
 }

@@ -56,6 +56,12 @@ public static class MauiProgram
         services.AddTransient<MainPage>();
         services.AddTransient<OtpPage>();
         services.AddTransient<Logout>();
+        services.AddTransient<DeviceRegistrationViewModel>();
+        services.AddTransient<RegisteredDevices>();
+        services.AddTransient<DeviceRegistration>();
+        services.AddTransient<GenericDeviceErrors>();
+        services.AddTransient<DeviceMismatch>();
+        services.AddTransient<DeviceSwitchDetected>();
 
         configure?.Invoke(builder);
         var app = builder.Build();

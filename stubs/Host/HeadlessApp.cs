@@ -1,10 +1,8 @@
-// Stands in for the Windows host (src/WinUI, a MauiWinUIApplication): starts the app headless on
-// plain net10.0. Sets a dispatcher, registers stand-ins for the OS services MAUI Essentials can't
-// give here, answers dialogs, gives App, Window, Shell and shown pages a do-nothing handler with a
-// MauiContext, and creates ShellContent pages as a platform would. See ../../ARCHITECTURE.md and
-// ../shared/notes/maui-headless.md. Used by Program.cs (the console) and by the tests.
+// Stands in for the Windows host (src/WinUI, a MauiWinUIApplication): starts the app headless on plain
+// net10.0 as ARCHITECTURE.md "The start" says: dispatcher, Essentials stand-ins, dialog answers, do-nothing
+// handlers with a MauiContext, ShellContent pages made on each route change. Used by Program.cs and the tests.
 using System.Collections.Concurrent;
-using System.Diagnostics;
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
@@ -122,7 +120,6 @@ public sealed partial class HeadlessApp : IDisposable
         }
     }
 
-#if HAS_SERVER
     /// <summary>The in-process stand-in server (stubs/Server), when LANTAVIA_API_URL was not set.</summary>
     public static LantaVia.StubServer.RunningServer? Server { get; private set; }
     static void StartServer()
@@ -133,9 +130,6 @@ public sealed partial class HeadlessApp : IDisposable
         Console.WriteLine($"[host] stand-in server at {Server.BaseUrl}");
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Server?.DisposeAsync().AsTask().Wait(2000);
     }
-#else
-    static void StartServer() { }
-#endif
 }
 
 /// <summary>Answers DisplayAlert / DisplayActionSheet / DisplayPrompt: first from the typed queues, then
@@ -178,7 +172,7 @@ public sealed class Dialogs
         var text = $"prompt '{a.Title}' '{a.Message}' [{a.Accept} / {a.Cancel}] initial '{a.InitialValue}'";
         string? Map(string s) => a.Cancel != null && s == a.Cancel ? null : s;
         if (PromptAnswers.TryDequeue(out var r)) return Done(text, r!, r);
-        return Ask(text, Map, a.InitialValue, v => v);
+        return Ask<string>(text, s => Map(s)!, a.InitialValue, v => v);
     }
 
     /// <summary>Answers the open dialog; with none open, keeps the answer for the next one. Returns true if one was open.</summary>
@@ -214,7 +208,6 @@ public sealed class Dialogs
 public sealed class FilePicks
 {
     public ConcurrentQueue<string?> Queue { get; } = new();
-    public ConcurrentQueue<string> Log { get; } = new();
     public bool Interactive { get; set; }
     BlockingCollection<string?>? _waiting;
     public bool IsWaiting => _waiting != null;
@@ -228,7 +221,6 @@ public sealed class FilePicks
             using var w = _waiting = new BlockingCollection<string?>();
             r = w.Take(); _waiting = null;
         }
-        Log.Enqueue($"{what} -> {r ?? "(cancelled)"}");
         Console.WriteLine($"[file dialog] {what} -> {r ?? "(cancelled)"}");
         return string.IsNullOrEmpty(r) ? null : r;
     }
@@ -252,45 +244,31 @@ public sealed class Opened : IBrowser, ILauncher
 /// <summary>String key/value store kept in a JSON file.</summary>
 public class JsonFileStore(string file)
 {
-    readonly object _lock = new();
-    Dictionary<string, string> _d = File.Exists(file) ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) ?? [] : [];
-    protected string? Read(string k) { lock (_lock) return _d.TryGetValue(k, out var v) ? v : null; }
-    protected void Change(Action<Dictionary<string, string>> f)
-    {
-        lock (_lock) { f(_d); File.WriteAllText(file, System.Text.Json.JsonSerializer.Serialize(_d)); }
-    }
+    readonly Dictionary<string, string> _d = File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) ?? [] : [];
+    protected string? Read(string k) { lock (_d) return _d.GetValueOrDefault(k); }
+    protected void Change(Action<Dictionary<string, string>> f) { lock (_d) { f(_d); File.WriteAllText(file, JsonSerializer.Serialize(_d)); } }
 }
 
 public sealed class FileSecureStorage(string file) : JsonFileStore(file), ISecureStorage
 {
-    public Task<string> GetAsync(string key) => Task.FromResult(Read(key)!);
+    public Task<string?> GetAsync(string key) => Task.FromResult(Read(key));
     public Task SetAsync(string key, string value) { Change(d => d[key] = value); return Task.CompletedTask; }
     public bool Remove(string key) { var had = Read(key) != null; Change(d => d.Remove(key)); return had; }
     public void RemoveAll() => Change(d => d.Clear());
 }
 
+/// <summary>Preferences kept in a JSON file, each value as JSON.</summary>
 public sealed class FilePreferences(string file) : JsonFileStore(file), IPreferences
 {
-    static string K(string key, string? shared) => (shared ?? "") + "|" + key;
+    static string K(string key, string? shared) => shared + "|" + key;
     public bool ContainsKey(string key, string? sharedName = null) => Read(K(key, sharedName)) != null;
     public void Remove(string key, string? sharedName = null) => Change(d => d.Remove(K(key, sharedName)));
-    public void Clear(string? sharedName = null) => Change(d => { foreach (var k in d.Keys.Where(k => k.StartsWith((sharedName ?? "") + "|")).ToList()) d.Remove(k); });
-    public void Set<T>(string key, T value, string? sharedName = null) => Change(d =>
-    {
-        if (value is null) d.Remove(K(key, sharedName));
-        else d[K(key, sharedName)] = value is DateTime dt ? dt.ToBinary().ToString() : value is DateTimeOffset o ? o.ToString("O")
-            : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!;
-    });
+    public void Clear(string? sharedName = null) => Change(d => { foreach (var k in d.Keys.Where(k => k.StartsWith(sharedName + "|")).ToList()) d.Remove(k); });
+    public void Set<T>(string key, T value, string? sharedName = null) => Change(d => d[K(key, sharedName)] = JsonSerializer.Serialize(value));
     public T Get<T>(string key, T defaultValue, string? sharedName = null)
     {
-        if (Read(K(key, sharedName)) is not { } s) return defaultValue;
-        var t = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-        try
-        {
-            return (T)(t == typeof(DateTime) ? DateTime.FromBinary(long.Parse(s)) : t == typeof(DateTimeOffset) ? DateTimeOffset.Parse(s)
-                : Convert.ChangeType(s, t, System.Globalization.CultureInfo.InvariantCulture));
-        }
-        catch (Exception) { return defaultValue; }
+        try { return Read(K(key, sharedName)) is { } s && JsonSerializer.Deserialize<T>(s) is { } v ? v : defaultValue; }
+        catch (JsonException) { return defaultValue; }
     }
 }
 
@@ -298,9 +276,8 @@ public sealed class DataFileSystem(string dataDir) : IFileSystem
 {
     public string AppDataDirectory => dataDir;
     public string CacheDirectory { get; } = Directory.CreateDirectory(Path.Combine(dataDir, "cache")).FullName;
-    static string Package(string f) => Path.Combine(AppContext.BaseDirectory, f);
-    public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Package(filename)));
-    public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Package(filename)));
+    public Task<Stream> OpenAppPackageFileAsync(string f) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, f)));
+    public Task<bool> AppPackageFileExistsAsync(string f) => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, f)));
 }
 
 public sealed class OnlineConnectivity : IConnectivity
@@ -323,6 +300,7 @@ public sealed class HostAppInfo : IAppInfo
     public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
 }
 
+/// <summary>A Windows 10 desktop, as the app's Windows head would report.</summary>
 public sealed class HostDeviceInfo : IDeviceInfo
 {
     public string Model => "Headless PC";
@@ -335,7 +313,7 @@ public sealed class HostDeviceInfo : IDeviceInfo
     public DeviceType DeviceType => DeviceType.Physical;
 }
 
-/// <summary>Runs dispatched work at once, on the caller's thread; timers tick on the thread pool.</summary>
+/// <summary>Runs dispatched work at once on the caller's thread; delayed work and timers run on the thread pool.</summary>
 public sealed class InlineDispatcher : IDispatcher, IDispatcherProvider
 {
     public static readonly InlineDispatcher Instance = new();
@@ -352,18 +330,18 @@ public sealed class InlineDispatcher : IDispatcher, IDispatcherProvider
         public bool IsRepeating { get; set; } = true;
         public bool IsRunning => _t != null;
         public event EventHandler? Tick;
+        public void Stop() { _t?.Dispose(); _t = null; }
         public void Start()
         {
             Stop();
             var due = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1);
             _t = new Timer(_ => { if (!IsRepeating) Stop(); CatchingContext.Run(() => Tick?.Invoke(this, EventArgs.Empty)); }, null, due, IsRepeating ? due : Timeout.InfiniteTimeSpan);
         }
-        public void Stop() { _t?.Dispose(); _t = null; }
     }
 }
 
-/// <summary>A SynchronizationContext that runs posted work on the thread pool and reports, instead of
-/// crashing on, what it throws: exceptions of async void handlers started under it land here.</summary>
+/// <summary>Runs posted work on the thread pool and reports what it throws instead of crashing: async void
+/// handlers started under it land their exceptions here.</summary>
 public sealed class CatchingContext : SynchronizationContext
 {
     public static readonly CatchingContext Instance = new();

@@ -1,7 +1,8 @@
 // Stands in for the app's API servers (secure, msecure, api, api.portal, media-api: all under /api/),
 // its video mirrors and its upload targets: one Kestrel process on 127.0.0.1 over HTTPS.
 // The certificate is self-signed for 127.0.0.1/localhost, kept in ~/.local/share/LantaVia.StubServer
-// and put in the CurrentUser Root store, which .NET on Linux trusts without root.
+// and put in the CurrentUser Root store, which .NET on Linux trusts without root. The key that
+// signs bearer tokens is kept there too, so a sign-in outlives a restart of the server.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -23,9 +24,10 @@ public static class ServerRunner
     /// <summary>Starts the server on 127.0.0.1 (a free port when 0), seeded from the embedded seed.json or seedPath.</summary>
     public static async Task<RunningServer> StartAsync(int port = 0, string? seedPath = null)
     {
-        var cert = Certificate.GetTrusted();
+        var (cert, tokenKey) = Certificate.GetTrusted();
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.ClearProviders();
+        builder.Services.AddSingleton<IHostLifetime, NoLifetime>(); // leaves Ctrl+C and SIGTERM to the process that hosts it
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert)));
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
         var app = builder.Build();
@@ -35,9 +37,15 @@ public static class ServerRunner
         var bound = new Uri(app.Urls.First()).Port;
         string seed = seedPath != null ? await File.ReadAllTextAsync(seedPath)
             : await new StreamReader(typeof(ServerRunner).Assembly.GetManifestResourceStream("seed.json")!).ReadToEndAsync();
-        state = new ServerState(seed, $"127.0.0.1:{bound}");
+        state = new ServerState(seed, $"127.0.0.1:{bound}", tokenKey);
         return new RunningServer(app, state);
     }
+}
+
+sealed class NoLifetime : IHostLifetime
+{
+    public Task WaitForStartAsync(CancellationToken _) => Task.CompletedTask;
+    public Task StopAsync(CancellationToken _) => Task.CompletedTask;
 }
 
 public static class Program
@@ -62,12 +70,15 @@ static class Certificate
 {
     const string Subject = "CN=LantaVia stand-in server (127.0.0.1)";
 
-    /// <summary>Loads (or makes once) the persisted certificate and makes sure the Root store of this user holds it, and no older one.</summary>
-    public static X509Certificate2 GetTrusted()
+    /// <summary>Loads (or makes once) the persisted certificate and token key, and makes sure the Root store of this user holds the certificate, and no older one.</summary>
+    public static (X509Certificate2, byte[]) GetTrusted()
     {
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "LantaVia.StubServer");
+        var data = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+        var dir = Path.Combine(data is { Length: > 0 } ? data : Path.GetTempPath(), "LantaVia.StubServer");
         Directory.CreateDirectory(dir);
         using var lockFile = Lock(Path.Combine(dir, ".lock"));
+        var keyPath = Path.Combine(dir, "token.key");
+        if (!File.Exists(keyPath)) File.WriteAllBytes(keyPath, RandomNumberGenerator.GetBytes(32));
         var path = Path.Combine(dir, "localhost.pfx");
         X509Certificate2? cert = null;
         try { if (File.Exists(path)) cert = X509CertificateLoader.LoadPkcs12FromFile(path, null); } catch (CryptographicException) { }
@@ -93,7 +104,7 @@ static class Certificate
         foreach (var c in store.Certificates)
             if (c.Subject == cert.Subject) { if (c.Thumbprint == cert.Thumbprint) present = true; else store.Remove(c); }
         if (!present) store.Add(X509CertificateLoader.LoadCertificate(cert.RawData));
-        return cert;
+        return (cert, File.ReadAllBytes(keyPath));
     }
 
     static FileStream Lock(string path)

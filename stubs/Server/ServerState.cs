@@ -28,7 +28,7 @@ public sealed class Student
     public List<JsonObject> DeviceHistory = new();
     /// <summary>The registered device holding the session; a call from another registered device gets S0004.</summary>
     public string? SessionDevice, SkippedVersion;
-    public HashSet<string> DismissedNotifications = new(), ReadNotifications = new();
+    public HashSet<string> DismissedNotifications = new();
     public Dictionary<string, ExtensionRequest> Extensions = new();
     public Dictionary<string, int> ExtensionsUsed = new();
 }
@@ -51,14 +51,18 @@ public sealed class ServerState
     public List<Student> Students { get; } = new();
     public Dictionary<string, JsonObject> Courses { get; } = new();
     public Dictionary<string, Item> Items { get; } = new();
-    public List<JsonObject> ActivityLogs { get; } = new(), ErrorLogs { get; } = new(), AnomalyReports { get; } = new();
+    public List<JsonObject> ActivityLogs { get; } = new();
+    public List<JsonObject> ErrorLogs { get; } = new();
+    public List<JsonObject> AnomalyReports { get; } = new();
     /// <summary>user-log entries by userLogDetailId; each keeps every body posted or put for it, last one current.</summary>
     public Dictionary<string, List<JsonObject>> UserLogs { get; } = new();
     public ConcurrentDictionary<string, Upload> Uploads { get; } = new();
     public Dictionary<string, AnswerFile> AnswerFiles { get; } = new();
     public List<Submission> Submissions { get; } = new();
     internal readonly Dictionary<string, Otp> Otps = new();
-    internal readonly Dictionary<string, string> Tokens = new();
+    /// <summary>Signed-out tokens. Tokens are signed with a key kept beside the certificate, so a sign-in outlives a restart.</summary>
+    internal readonly HashSet<string> Revoked = new();
+    readonly byte[] tokenKey;
     internal readonly ConcurrentDictionary<string, string> Hds = new();
     internal readonly Dictionary<string, byte[]> Pdfs = new();
     internal readonly Dictionary<string, List<(string Path, byte[] Data, string Hash)>> Chunks = new();
@@ -67,9 +71,10 @@ public sealed class ServerState
     readonly Dictionary<string, string> lastOtp = new();
     int counter = 100;
 
-    public ServerState(string seedText, string host)
+    public ServerState(string seedText, string host, byte[]? tokenKey = null)
     {
         Host = host;
+        this.tokenKey = tokenKey ?? RandomNumberGenerator.GetBytes(32);
         Seed = (JsonObject)Resolve(JsonNode.Parse(seedText.Replace("{host}", host))!, DateTime.UtcNow)!;
         MinVersion = (int)Seed["min_version"]!; ForcedMinVersion = (int)Seed["forced_min_version"]!;
         foreach (JsonObject s in Seed["students"]!.AsArray().Cast<JsonObject>())
@@ -150,8 +155,19 @@ public sealed class ServerState
         lock (lastOtp) lastOtp[phone] = code;
         return code;
     }
-    internal Student? ByToken(string? token) => token != null && Tokens.TryGetValue(token, out var id) ? Students.Find(s => s.Id == id) : null;
-    internal string IssueToken(Student s) { var t = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24)); Tokens[t] = s.Id; return t; }
+    /// <summary>Token = hex(16 random bytes) + hex(student id) + first 16 bytes of HMAC-SHA256 over those, all lowercase hex.</summary>
+    internal string IssueToken(Student s)
+    {
+        var body = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)) + Convert.ToHexStringLower(Encoding.UTF8.GetBytes(s.Id));
+        return body + Mac(body);
+    }
+    string Mac(string body) => Convert.ToHexStringLower(HMACSHA256.HashData(tokenKey, Encoding.ASCII.GetBytes(body)))[..32];
+    internal Student? ByToken(string? t)
+    {
+        if (t == null || t.Length < 66 || t.Length % 2 != 0 || Revoked.Contains(t) || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Mac(t[..^32])), Encoding.ASCII.GetBytes(t[^32..]))) return null;
+        try { var id = Encoding.UTF8.GetString(Convert.FromHexString(t[32..^32])); return Students.Find(s => s.Id == id); }
+        catch (FormatException) { return null; }
+    }
 
     /// <summary>Approves the student's pending access-extension request for an item, extending access by the given days.</summary>
     public void ApproveExtension(string phone, string itemId, int days = 30)

@@ -62,7 +62,7 @@ public partial class NoticeBoardViewModel : ObservableObject
         {
             var response = await homePageApiService.GetAnnouncementData();
 
-            if (response.Status == ResultState.Success && response.Data != null)
+            if (response.Status == Status.Success && response.Data != null)
             {
                 // The collection is replaced only on success; on failure the previous
                 // announcements stay on screen.

@@ -94,7 +94,7 @@ public partial class PrelimsTestViewModel : ObservableObject
         if (
             externalDashboardData != null
             && externalDashboardData.At != null
-            && result.Status == NetworkServicesApiResponse.SUCCESS
+            && result.Status == Status.Success
         )
         {
             // The token is the URL-safe Base64 decoded value of At. Every occurrence of the user's

@@ -46,7 +46,7 @@ public partial class VersionControlViewModel : ObservableObject
         {
             var result = await _loginAndAuthService.SkipThisVersion();
 
-            if (result.Status == NetworkServicesApiResponse.SUCCESS)
+            if (result.Status == Status.Success)
             {
                 _ = await FetchUserInfo();
                 await Shell.Current.GoToAsync(AppConstants.COURSE_ROUTE);
@@ -70,7 +70,7 @@ public partial class VersionControlViewModel : ObservableObject
         var didUpdate = false;
         if (userInfo != null && _databaseFactory != null)
         {
-            if (result.Status == NetworkServicesApiResponse.SUCCESS)
+            if (result.Status == Status.Success)
             {
                 _smallDataStorage.storePhoneNumber(userInfo.personal_info.mobile);
                 _smallDataStorage.storeck(userInfo.personal_info.ck);

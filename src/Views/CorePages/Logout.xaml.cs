@@ -5,8 +5,8 @@ public partial class Logout : ContentPage
 {
 	private DeviceRegistrationViewModel viewModel;
 	/// <summary>
-	/// Page for signing out; its only action navigates to the absolute route "//MainPage", which
-	/// replaces the navigation stack.
+	/// Page for signing out; its only action logs out through the shell's logout (server logout,
+	/// local data cleared, then the absolute route "//MainPage", which replaces the navigation stack).
 	/// </summary>
 	public Logout(DeviceRegistrationViewModel viewModel)
 	{
@@ -20,7 +20,8 @@ public partial class Logout : ContentPage
 	{
 		MainThread.BeginInvokeOnMainThread(async () =>
 		{
-			await Shell.Current.GoToAsync("//MainPage");
+			if (Shell.Current is AppShell appShell)
+				await appShell.Logout();
 		});
 
 	}

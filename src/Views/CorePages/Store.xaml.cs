@@ -4,10 +4,10 @@ using LantaVia.ViewModels;
 namespace LantaVia.Views.CorePages;
 
 /// <summary>
-/// The store web page. A "load_url" query (a locked course's link) is handed to the view model,
-/// which stores the URL, login URL and token in the container; the web view then opens that URL.
+/// The store web page. The view model stores the URL (a "load_url" query, i.e. a locked course's
+/// link, else the user's all-courses URL), login URL and token in the container; the web view then
+/// opens that URL. Shell applies the query to the view model itself, as the page's BindingContext.
 /// </summary>
-[QueryProperty(nameof(LoadUrl), "load_url")]
 public partial class Store : ContentPage
 {
     private readonly StoreViewModel viewModel;
@@ -19,12 +19,6 @@ public partial class Store : ContentPage
         BindingContext = viewModel;
         this.viewModel = viewModel;
         this.infoContainer = infoContainer;
-    }
-
-    public string? LoadUrl
-    {
-        get => viewModel.LoadUrl;
-        set => viewModel.LoadUrl = value;
     }
 
     protected override async void OnAppearing()

@@ -10,6 +10,7 @@ using LantaVia.Storage;
 using LantaVia.Utils;
 using LantaVia.ViewModels;
 using LantaVia.ViewSpecificModels;
+using LantaVia.Views;
 using LantaVia.Views.CorePages;
 using LantaVia.Views.CorePages.CourseDetails;
 

@@ -15,10 +15,8 @@ using LantaVia.Storage;
 using LantaVia.Storage.Db;
 using LantaVia.Utils;
 using LantaVia.ViewModels.FunctionalityInterfaces;
-using LantaVia.Views;
 using LantaVia.Storage.OnlyDbModels;
 using LantaVia.Models;
-using static Downloader.DownloadService;
 using DownloadStatus = Downloader.DownloadStatus;
 
 namespace LantaVia.ViewModels;

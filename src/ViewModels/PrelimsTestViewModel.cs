@@ -1,6 +1,5 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Microsoft.Extensions.Logging;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.ApiService.NetworkServices;
 using LantaVia.Constants;
@@ -94,7 +93,7 @@ public partial class PrelimsTestViewModel : ObservableObject
         if (
             externalDashboardData != null
             && externalDashboardData.At != null
-            && result.Status == NetworkServicesApiResponse.SUCCESS
+            && result.Status == Status.Success
         )
         {
             // The token is the URL-safe Base64 decoded value of At. Every occurrence of the user's

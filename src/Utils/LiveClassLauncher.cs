@@ -1,4 +1,3 @@
-using System.Net.NetworkInformation;
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using LantaVia.Constants;

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using PdfiumViewer;
 using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using System.Diagnostics;
 using System.Drawing;
@@ -12,6 +11,11 @@ using LantaVia.Constants;
 using LantaVia.Storage;
 using LantaVia.ViewModels.FunctionalityInterfaces;
 using LantaVia.Views.CorePages.CourseDetails;
+using Color = System.Drawing.Color;
+using Font = System.Drawing.Font;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
+using Point = System.Drawing.Point;
+using SizeF = System.Drawing.SizeF;
 
 namespace LantaVia.Utils
 {

@@ -173,7 +173,7 @@ public partial class SubmitMainsTestPracticeCopyPopup : Popup
 
                     var response = await viewModel.SubmitMainsTestPracticeCopy(attempts);
 
-                    if (response != null && response.Status == ResourceStatus.SUCCESS)
+                    if (response != null && response.Status == Status.Success)
                     {
                         // Details are reloaded before closing so the remaining counts bound in
                         // this popup reflect the new submission.

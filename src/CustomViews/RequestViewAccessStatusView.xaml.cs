@@ -1,5 +1,3 @@
-using LantaVia.ApiService.NetworkModels;
-
 namespace LantaVia.CustomViews;
 
 public partial class RequestViewAccessStatusView : ContentView

@@ -1,24 +1,7 @@
 #pragma warning disable
 
 using System;
-using System.Runtime.CompilerServices;
-using System.Collections.Concurrent;
-using System.ComponentModel;
 
-namespace LantaVia.Templates
-{
-	[global::Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("Templates\\LiveClassJoinHorizontalCourseItemTemplate.xaml")]
-    
-    [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.Data.INotifyPropertyChanged")]
-    [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.SelreVelVtableClasses.LantaVia_ViewModels_EditPersonalInfoViewModelWinRTTypeDetails))]
-    public partial class LiveClassJoinHorizontalCourseItemTemplate : global::Microsoft.Maui.Controls.ContentView
-	{
-		[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Maui.Controls.SourceGen", "1.0.0.0")]
-		private global::Microsoft.Maui.Controls.Grid TopLevelContainer;
-		[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Maui.Controls.SourceGen", "1.0.0.0")]
-		private global::Microsoft.Maui.Controls.Grid MainContainer;
-	}
-}
 #nullable enable
 namespace LantaVia.Templates
 {

@@ -14,14 +14,14 @@ public partial class McqTestCardTemplate : ContentView
     // Bindable property for MCQ test data
     public static readonly BindableProperty McqTestProperty =
         BindableProperty.Create(
-            "Data",
+            nameof(McqTest),
             typeof(McqTestItem),
             typeof(McqTestCardTemplate),
             default(McqTestItem),
             BindingMode.TwoWay);
 
     /// <summary>
-    /// The registered property name is "Data", not "McqTest", and the default is null.
+    /// The default is null.
     /// </summary>
     public McqTestItem McqTest
     {

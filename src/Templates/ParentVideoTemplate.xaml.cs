@@ -1,5 +1,3 @@
-using LantaVia.ApiService.NetworkModels;
-
 namespace LantaVia.Templates;
 
 public partial class ParentVideoTemplate : ContentView

@@ -1,17 +1,11 @@
-using CommunityToolkit.Maui.Views;
 using Microsoft.Extensions.Logging;
-using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 using Orientation = Microsoft.Maui.Controls.StackOrientation;
-using Microsoft.Maui.Graphics.Converters;
-using Microsoft.Maui.Layouts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using LantaVia.Models;
+using LantaVia.Storage;
 using LantaVia.Utils;
 using LantaVia.ViewModels;
 using Application = Microsoft.Maui.Controls.Application;
@@ -25,6 +19,37 @@ namespace LantaVia.Views.CorePages;
 
 public partial class Courses : ContentPage
 {
+    private readonly CourseViewModel viewModel;
+    private readonly ISmallDataStorage storage;
+    private readonly UniqueIdHelper uniqueIdHelper;
+    private readonly IUserInfoContainer infoContainer;
+    private readonly ServerLogger serverLogger;
+    private readonly ILogger<Courses> logger;
+
+    public Courses(CourseViewModel viewModel, ISmallDataStorage storage, UniqueIdHelper uniqueIdHelper,
+        IUserInfoContainer infoContainer, ServerLogger serverLogger, ILogger<Courses> logger)
+    {
+        InitializeComponent();
+        this.viewModel = viewModel;
+        BindingContext = viewModel;
+        this.storage = storage;
+        this.uniqueIdHelper = uniqueIdHelper;
+        this.infoContainer = infoContainer;
+        this.serverLogger = serverLogger;
+        this.logger = logger;
+    }
+
+    /// <summary>
+    /// The profile is fetched first, so the user-info container is filled before a live class can
+    /// be launched from this page; the course list is reloaded on every visit.
+    /// </summary>
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await viewModel.GetUserInfo();
+        await viewModel.GetCoursesList();
+    }
+
     /// <summary>
     /// Tap handler whose parameter is the course id. A locked course with a button link opens the
     /// store at that link. Every other course, including one not found in the list, opens
@@ -57,6 +82,11 @@ public partial class Courses : ContentPage
             }
             
         }
+    }
+
+    private async void LiveClassJoinHorizontalTemplate_AttendClicked(object? sender, LiveClass liveClass)
+    {
+        await LaunchLiveClass(liveClass);
     }
 
     /// <summary>

@@ -3,13 +3,10 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
-using System.Diagnostics;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.Extenstions;
-using LantaVia.Popups;
 using LantaVia.Storage;
 using LantaVia.Utils;
-using LantaVia.ViewModels;
 
 namespace LantaVia.Views.CorePages.CourseDetails;
 
@@ -173,6 +170,30 @@ public partial class CourseDetails : ContentPage
                 await viewModel.sendErrorEvents("error on OpenPdf:CourseDetails.xaml.cs", ex?.StackTrace?.ToString() ?? "No stack trace generated", ex.Message);
                 await Shell.Current.DisplayAlert("Alert", "some issue while launching pdf", "Cancel");
                 logger.LogCritical(ex, ":issue while opening pdf");
+            }
+        }
+
+        /// <summary>
+        /// Runs when a download completes. A finished study material is watermarked right away into
+        /// the processed folder, so opening it later only launches the viewer; a finished video is
+        /// left alone. Failures are only logged.
+        /// </summary>
+        public async void procesPdf(string fileId)
+        {
+            try
+            {
+                var mineData = viewModel.UserPersonalInfo;
+                if (!viewModel.DownloadingItemType.Contains("STUDY_MATERIAL") || mineData is null)
+                {
+                    return;
+                }
+                var courseid = viewModel.CurrentProcessingItem?.Course_id ?? viewModel.CourseDetailsList.First().Course_id;
+                PdfLauncher pdfLauncher = new PdfLauncher(storage, logger, viewModel, mineData);
+                await Task.Run(() => pdfLauncher.processFileForWatermark(fileId, courseid, viewModel.CurrentProcessingItem?.Data.Wm_Data));
+            }
+            catch (Exception ex)
+            {
+                logger.LogWarning(ex, ":issue while processing downloaded pdf");
             }
         }
     }

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Downloader;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Networking;
-using Syncfusion.Maui.Toolkit.TabView;
 using System.ComponentModel;
 using LantaVia.ApiService;
 using LantaVia.ApiService.NetworkModels;
@@ -21,6 +20,18 @@ namespace LantaVia.Views.CorePages.CourseDetails;
 [QueryProperty(nameof(ItemId), nameof(ItemId))]
 public partial class CourseDetails : ContentPage
 {
+    /// <summary>
+    /// Item_type values of a row as its download moves on (see DownloaderStatusFactory).
+    /// </summary>
+    public enum FileTypes
+    {
+        VIDEO,
+        VIDEO_DOWNLOADING,
+        VIDEO_DOWNLOADED,
+        STUDY_MATERIAL,
+        STUDY_MATERIA_DOWNLOADED
+    }
+
     private string itemId = "";
     private IFileExtractor<bool> FileExtractor;
     private ISmallDataStorage storage;
@@ -107,7 +118,7 @@ public partial class CourseDetails : ContentPage
     private async void checkAndDisplayNetworkAlert()
     {
         await Task.Delay(1000);
-        if (!await connectivity.IsInternetReachableQuickCascadingAsync(allowBackgroundOnlyNetwork: true))
+        if (!await connectivity.IsInternetReachableQuickCascadingAsync(skipPing: true))
         {
             await DisplayAlert("Warning", "Check your Internet connection", "OK");
         }
@@ -119,6 +130,7 @@ public partial class CourseDetails : ContentPage
         Loaded += CourseDetails_Loaded;
         viewModel.PropertyChanged += ViewModel_PropertyChanged;
         connectivity.ConnectivityChanged += NetworkConnectivityChanged;
+        freeDiskLabel.Text = $"{DriveHelper.getDriveSize() / (1024.0 * 1024 * 1024):F2} GB free";
     }
 
     /// <summary>
@@ -179,7 +191,7 @@ public partial class CourseDetails : ContentPage
                 }
                 else if (message.message.Equals("resume") && viewModel.CurrentDownloadingItemId != null)
                 {
-                    if(await connectivity.IsInternetReachableQuickCascadingAsync(allowBackgroundOnlyNetwork: true))
+                    if(await connectivity.IsInternetReachableQuickCascadingAsync(skipPing: true))
                     {
                         viewModel.ResumeDownload();
                     }
@@ -254,7 +266,7 @@ public partial class CourseDetails : ContentPage
 
     private async void GoBack(object sender, EventArgs e)
     {
-        if(!await connectivity.IsInternetReachableQuickCascadingAsync(allowBackgroundOnlyNetwork: true))
+        if(!await connectivity.IsInternetReachableQuickCascadingAsync(skipPing: true))
         {
             await MainThread.InvokeOnMainThreadAsync(async () => {
                 await Shell.Current.DisplayAlert("Warning", "Check your Internet connection", "OK");
@@ -307,7 +319,7 @@ public partial class CourseDetails : ContentPage
 
     private async void FolerTemplate_Clicked(object? sender, EventArgs e)
     {
-        if (!await connectivity.IsInternetReachableQuickCascadingAsync(allowBackgroundOnlyNetwork: true))
+        if (!await connectivity.IsInternetReachableQuickCascadingAsync(skipPing: true))
         {
             await MainThread.InvokeOnMainThreadAsync(async () => {
                 await Shell.Current.DisplayAlert("Warning", "Check your Internet connection", "OK");
@@ -348,7 +360,7 @@ public partial class CourseDetails : ContentPage
 
     private async void OnDeleteButtonClicked(object? sender, EventArgs e)
     {
-        if (!await connectivity.IsInternetReachableQuickCascadingAsync(allowBackgroundOnlyNetwork: true))
+        if (!await connectivity.IsInternetReachableQuickCascadingAsync(skipPing: true))
         {
             await MainThread.InvokeOnMainThreadAsync(async () => {
                 await Shell.Current.DisplayAlert("Warning", "Check your Internet connection", "OK");
@@ -387,7 +399,7 @@ public partial class CourseDetails : ContentPage
         {
             return ;
         }
-        if (!await connectivity.IsInternetReachableQuickCascadingAsync(allowBackgroundOnlyNetwork:true))
+        if (!await connectivity.IsInternetReachableQuickCascadingAsync(skipPing: true))
         {
             await MainThread.InvokeOnMainThreadAsync(async () => {
                 await Shell.Current.DisplayAlert("Warning", "Check your Internet connection", "OK");
@@ -410,7 +422,7 @@ public partial class CourseDetails : ContentPage
                     return ;
                 }
 
-                if (await connectivity.IsInternetReachableQuickCascadingAsync(allowBackgroundOnlyNetwork: true))
+                if (await connectivity.IsInternetReachableQuickCascadingAsync(skipPing: true))
                 {
                     await viewModel.FetchUserInfo();
                     downloadPopup = new DownloadingPopup(viewModel);
@@ -444,7 +456,7 @@ public partial class CourseDetails : ContentPage
                 viewModel.CurrentProcessingItemId = safeStudyMaterialItem.Item1;
                 if (viewModel.IsPageLoading == false)
                 {
-                    if (await connectivity.IsInternetReachableQuickCascadingAsync(allowBackgroundOnlyNetwork: true))
+                    if (await connectivity.IsInternetReachableQuickCascadingAsync(skipPing: true))
                     {
                         await viewModel.FetchUserInfo();
                         downloadPopup = new DownloadingPopup(viewModel);
@@ -511,7 +523,7 @@ public partial class CourseDetails : ContentPage
     public async void DeleteStudyMaterial(object sender, EventArgs e)
     {
 
-        if (!await connectivity.IsInternetReachableQuickCascadingAsync(allowBackgroundOnlyNetwork: true))
+        if (!await connectivity.IsInternetReachableQuickCascadingAsync(skipPing: true))
         {
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
@@ -547,6 +559,17 @@ public partial class CourseDetails : ContentPage
         }
     }
 
+    /// <summary>
+    /// A tab header shows its tab's content; tabs are numbered in server order (CoursTabList).
+    /// </summary>
+    private void OnTabHeaderClicked(object? sender, EventArgs e)
+    {
+        if (sender is Button button && button.BindingContext is TabModel tab)
+        {
+            MainTabView.SelectedIndex = tab.Index;
+        }
+    }
+
     private async void OnRefreshClicked(object sender, TappedEventArgs e)
     {
         await GetCourseFolderDetails();
@@ -573,7 +596,7 @@ public partial class CourseDetails : ContentPage
         }
     }
 
-    private async void LiveClassJoinHorizontalCourseItemTemplate_AttendClicked(object? sender, EventArgs e)
+    private async void LiveClassJoinHorizontalCourseItemTemplate_AttendClicked(object? sender, CourseFolderItem e)
     {
         if(sender is View view)
         {
@@ -612,12 +635,12 @@ public partial class CourseDetails : ContentPage
                     {
                         LiveClassLauncher liveClassLauncher = new LiveClassLauncher(serverLogger, logger,storage,uniqueIdHelper);
                         await liveClassLauncher.LaunchLiveClass(
-                            officialRecordId: courseFolderItem.Data.Id,
-                            authToken: authToken,
+                            liveClassId: courseFolderItem.Data.Id,
+                            token: authToken,
                             "YOUR_ACCOUNT_ID",
                             userId: userInfo?.personal_info?.id ?? "",
-                            mobileNumber: userInfo?.personal_info?.mobile ?? "",
-                            name: userInfo?.personal_info?.name ?? ""
+                            phoneNumber: userInfo?.personal_info?.mobile ?? "",
+                            nameOfUser: userInfo?.personal_info?.name ?? ""
                             );
                     }
 
@@ -636,9 +659,9 @@ public partial class CourseDetails : ContentPage
         this.ShowPopup(submitMainsTestPopup);
     }
 
-    private async void McqTestItemTemplate_ViewDetailsClicked(object? sender, CourseFolderItem e)
+    private async void McqTestItemTemplate_ViewDetailsClicked(object? sender, McqTestItem e)
     {
-        if (sender is View view && view.BindingContext is CourseFolderItem mcqItem)
+        if (sender is View view && view.BindingContext is McqTestItem mcqItem)
         {
             try
             {
@@ -646,9 +669,9 @@ public partial class CourseDetails : ContentPage
                 // context. Slug falls back to an empty string.
                 await Shell.Current.GoToAsync(nameof(McqTestPage), parameters: new Dictionary<string, object>
                 {
-                    ["course_item_id"] = e.Id,
-                    ["course_name"] = e.Data.Title,
-                    ["slug"] = e.Data.Slug ?? "",
+                    ["course_item_id"] = e.Course_item_id,
+                    ["course_name"] = e.Title,
+                    ["slug"] = e.Slug ?? "",
                 });
             }catch(Exception ex) {
                 await Shell.Current.DisplayAlert("warning", ex.Message, "OK");

@@ -1,4 +1,4 @@
-using LantaVia.Popups;
+using LantaVia.CustomViews;
 using LantaVia.Utils;
 using LantaVia.ViewModels;
 
@@ -9,6 +9,11 @@ public partial class MainTestPractice : ContentView
     private readonly MainsPracticeViewModel viewModel;
     private readonly IUserInfoContainer infoContainer;
     private bool hasLoadedData;
+
+    /// <summary>
+    /// Raised by the submit button; the course page opens the answer copy form for it.
+    /// </summary>
+    public event EventHandler? OnSubmitCopyClicked;
 
     public MainTestPractice()
     {
@@ -83,6 +88,27 @@ public partial class MainTestPractice : ContentView
             hasLoadedData = false;
             webview.IsVisible = false;
             notingToLoad.IsVisible = true;
+        }
+    }
+
+    private void SubmitCopyButton_Clicked(object? sender, EventArgs e)
+    {
+        OnSubmitCopyClicked?.Invoke(this, e);
+    }
+
+    /// <summary>
+    /// Opens the uploaded answer sheet at its address in the system browser; a failure is only
+    /// written to the console.
+    /// </summary>
+    private async void ViewUploadedAnswerSheet_ButtonClicked(object? sender, ViewUploadededAnswerSheetEventArgs e)
+    {
+        try
+        {
+            await Browser.Default.OpenAsync(e.model.File_url, BrowserLaunchMode.SystemPreferred);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex.Message);
         }
     }
 }

@@ -1,9 +1,7 @@
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using LantaVia.ApiService.NetworkModels;
-using LantaVia.CustomViews;
 using LantaVia.Storage;
-using LantaVia.Templates;
 using LantaVia.Utils;
 using LantaVia.ViewModels;
 
@@ -14,7 +12,7 @@ public partial class TabbedLiveClasses : ContentView
     LiveClassesViewModel viewModel;
     ISmallDataStorage storage;
     ILogger<TabbedLiveClasses> logger;
-    public required IUserInfoContainer containerUserInfo;
+    public IUserInfoContainer containerUserInfo;
     UniqueIdHelper uniqueIdHelper;
     Task? liveClassLaunchTask;
     long clickedLastLiveClasses=0;

@@ -1,6 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Maui.Platform;
-using LantaVia.CustomViews;
 using LantaVia.Utils;
 using LantaVia.ViewModels;
 

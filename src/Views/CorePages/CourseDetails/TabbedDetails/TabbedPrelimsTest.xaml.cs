@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using LantaVia.CustomViews;
 using LantaVia.Utils;
 using LantaVia.ViewModels;
 

@@ -1,6 +1,5 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Microsoft.Extensions.Logging;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.ApiService.NetworkServices;
 using LantaVia.Constants;

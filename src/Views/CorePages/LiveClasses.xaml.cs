@@ -7,30 +7,28 @@ using LantaVia.ViewModels;
 namespace LantaVia.Views.CorePages;
 
 /// <summary>
-/// The sidebar's live classes: the student's live classes, each with a Join button that hands the
-/// class to the live-class app, as the course's live-classes tab does.
+/// The sidebar's list of all live classes; Attend hands the class to the live-class app.
 /// </summary>
 public partial class LiveClasses : ContentPage
 {
-    LiveClassesViewModel viewModel;
-    ISmallDataStorage storage;
-    ILogger<LiveClasses> logger;
-    IUserInfoContainer containerUserInfo;
-    UniqueIdHelper uniqueIdHelper;
-    long clickedLastLiveClasses = 0;
-    ServerLogger serverLogger;
+    private readonly LiveClassesViewModel viewModel;
+    private readonly ISmallDataStorage storage;
+    private readonly IUserInfoContainer infoContainer;
+    private readonly UniqueIdHelper uniqueIdHelper;
+    private readonly ServerLogger serverLogger;
+    private readonly ILogger<LiveClasses> logger;
 
-    public LiveClasses(LiveClassesViewModel viewModel, ISmallDataStorage storage, ILogger<LiveClasses> logger,
-        IUserInfoContainer containerUserInfo, UniqueIdHelper uniqueIdHelper, ServerLogger serverLogger)
+    public LiveClasses(LiveClassesViewModel viewModel, ISmallDataStorage storage, IUserInfoContainer infoContainer,
+        UniqueIdHelper uniqueIdHelper, ServerLogger serverLogger, ILogger<LiveClasses> logger)
     {
         InitializeComponent();
         BindingContext = viewModel;
         this.viewModel = viewModel;
         this.storage = storage;
-        this.logger = logger;
-        this.containerUserInfo = containerUserInfo;
+        this.infoContainer = infoContainer;
         this.uniqueIdHelper = uniqueIdHelper;
         this.serverLogger = serverLogger;
+        this.logger = logger;
     }
 
     protected override void OnAppearing()
@@ -39,51 +37,33 @@ public partial class LiveClasses : ContentPage
         viewModel.getLiveClasses();
     }
 
-    private void OnAttendLiveClassButtonClicked(object sender, EventArgs args)
+    /// <summary>
+    /// Launches like the course tab does: nothing happens without a token or the student's
+    /// personal info, and a failure is only logged.
+    /// </summary>
+    private async void LiveClassJoinHorizontalTemplate_AttendClicked(object? sender, LiveClass liveClass)
     {
-        var liveClass = ((BindableObject)sender).BindingContext;
-        long currentTimeInMillis = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        if (liveClass is LiveClass live && containerUserInfo.getUserInfo() != null && currentTimeInMillis - clickedLastLiveClasses > 2)
+        try
         {
-            clickedLastLiveClasses = currentTimeInMillis;
-            Task.Run(async () =>
+            string? token = await storage.GetToken();
+            UserInfo? user = infoContainer.getUserInfo();
+            if (token == null || user?.personal_info == null)
             {
-                try
-                {
-                    string? token = await storage.GetToken();
-                    if (token == null)
-                    {
-                        return;
-                    }
-
-                    UserInfo user = containerUserInfo.getUserInfo();
-                    if (user == null)
-                    {
-                        return;
-                    }
-
-                    if (user.personal_info != null)
-                    {
-                        LiveClassLauncher launcher = new(serverLogger, logger, storage, uniqueIdHelper);
-                        await launcher.LaunchLiveClass(
-                            live.Id,
-                            token,
-                            "YOUR_LIVE_CLASS_APP_KEY",
-                            user?.personal_info?.id ?? "",
-                            user?.personal_info?.mobile ?? "",
-                            user?.personal_info?.name ?? ""
-                        );
-                    }
-                }
-                catch (Exception e)
-                {
-                    logger.LogError(e, "Error while launching liveClass");
-                }
-            });
+                return;
+            }
+            LiveClassLauncher launcher = new(serverLogger, logger, storage, uniqueIdHelper);
+            await launcher.LaunchLiveClass(
+                liveClass.Id,
+                token,
+                "YOUR_LIVE_CLASS_APP_KEY",
+                user.personal_info.id ?? "",
+                user.personal_info.mobile ?? "",
+                user.personal_info.name ?? ""
+            );
         }
-        else
+        catch (Exception e)
         {
-            clickedLastLiveClasses = currentTimeInMillis;
+            logger.LogError(e, "Error while launching liveClass");
         }
     }
 }

@@ -46,6 +46,7 @@ public static class MauiProgram
         services.AddSingleton<LogFileCompressor>();
         services.AddSingleton<IPlatformStorage, PlatformStorage>();
         services.AddSingleton<ChunkBasedMetadataDecryptor>();
+        services.AddSingleton<IFileExtractor<bool>, ZipFileExtractor>();
         services.AddTransient<ISingleFileDownloader, SingleFileDownloader>();
         services.AddTransient<IMultiFileDownloader, ChunksDownloader>();
 
@@ -57,6 +58,14 @@ public static class MauiProgram
         services.AddTransient<OtpPage>();
         services.AddTransient<Logout>();
         services.AddTransient<DeviceRegistrationViewModel>();
+        services.AddTransient<CourseViewModel>();
+        services.AddTransient<CourseDetailsViewModel>();
+        services.AddTransient<MainTestViewModel>();
+        services.AddTransient<MainsPracticeViewModel>();
+        services.AddTransient<Courses>();
+        services.AddTransient<LantaVia.Views.CorePages.CourseDetails.CourseDetails>();
+        services.AddTransient<McqTestPage>();
+        services.AddTransient<MainsTest>();
         services.AddTransient<HomePageViewModel>();
         services.AddTransient<NoticeBoardViewModel>();
         services.AddTransient<StoreViewModel>();

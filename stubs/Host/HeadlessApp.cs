@@ -9,13 +9,15 @@ using LantaVia.StubServer;
 
 namespace LantaVia.Host;
 
-public sealed partial class HeadlessApp : IDisposable
+public sealed partial class HeadlessApp : IPlatformApplication, IDisposable
 {
     public MauiApp MauiApp { get; }
     public Application App { get; }
     public Window Window { get; }
     public Shell Shell => (Shell)Window.Page!;
     public IMauiContext Context { get; }
+    public IServiceProvider Services => MauiApp.Services;
+    IApplication IPlatformApplication.Application => App;
     public Dialogs Dialogs { get; } = new();
     public Opened Opened { get; } = new();
     public FilePicks FilePicks { get; } = new();
@@ -55,6 +57,7 @@ public sealed partial class HeadlessApp : IDisposable
             configure?.Invoke(b);
         });
         Context = new MauiContext(MauiApp.Services);
+        IPlatformApplication.Current = this; // as MauiWinUIApplication does; the app reaches its services through it
         App = (Application)MauiApp.Services.GetRequiredService<IApplication>(); // its ctor sets Application.Current
         Attach(App);
         Window = (Window)((IApplication)App).CreateWindow(new ActivationState(Context));
@@ -65,6 +68,7 @@ public sealed partial class HeadlessApp : IDisposable
         Attach(Window.Page);
         if (Window.Page is Shell shell)
         {
+            Attach(shell.FlyoutContent as Element);
             shell.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Shell.CurrentState)) ShowCurrent(); };
             ShowCurrent();
         }
@@ -86,6 +90,7 @@ public sealed partial class HeadlessApp : IDisposable
         UnhookPackages();
         try { ((IWindow)Window).Destroying(); } catch (Exception ex) { Report(ex); }
         Application.Current = null;
+        IPlatformApplication.Current = null;
         MauiApp.Dispose();
     }
 

@@ -1,5 +1,6 @@
 using CommunityToolkit.Maui;
 using Microsoft.Extensions.Logging;
+using Serilog;
 using Syncfusion.Maui.Toolkit.Hosting;
 using LantaVia.ApiService;
 using LantaVia.ApiService.NetworkServices;
@@ -93,10 +94,11 @@ public static class MauiProgram
         services.AddTransient<DeviceMismatch>();
         services.AddTransient<DeviceSwitchDetected>();
 
-        configure?.Invoke(builder);
-        var app = builder.Build();
         // The app's logs go to dated text files in its data folder, where the log zips take them from.
-        app.Services.GetRequiredService<ILoggerFactory>().AddFile(Path.Combine(FileSystem.Current.AppDataDirectory, "log-{Date}.txt"));
-        return app;
+        builder.Logging.AddSerilog(new LoggerConfiguration().MinimumLevel.Debug()
+            .WriteTo.File(Path.Combine(FileSystem.Current.AppDataDirectory, "log-.txt"), rollingInterval: RollingInterval.Day).CreateLogger(), true);
+
+        configure?.Invoke(builder);
+        return builder.Build();
     }
 }

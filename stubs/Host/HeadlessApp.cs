@@ -42,12 +42,14 @@ public sealed partial class HeadlessApp : IPlatformApplication, IDisposable
     {
         Directory.CreateDirectory(DataDir);
         DispatcherProvider.SetCurrent(InlineDispatcher.Instance); // before building: BindableObjects take it when made
+        var fileSystem = new DataFileSystem(DataDir);
+        SetFileSystem(null, fileSystem); // as on Windows, FileSystem.Current works while the app is being built
         MauiApp = create(b =>
         {
             var s = b.Services; // Build() copies these into the Essentials facades
             s.AddSingleton<IPreferences>(new FilePreferences(Path.Combine(DataDir, "preferences.json")));
             s.AddSingleton<ISecureStorage>(new FileSecureStorage(Path.Combine(DataDir, "securestorage.json")));
-            s.AddSingleton<IFileSystem>(new DataFileSystem(DataDir));
+            s.AddSingleton<IFileSystem>(fileSystem);
             s.AddSingleton<IConnectivity, OnlineConnectivity>();
             s.AddSingleton<IBrowser>(Opened).AddSingleton<ILauncher>(Opened);
             s.AddSingleton<IAppInfo, HostAppInfo>().AddSingleton<IDeviceInfo, HostDeviceInfo>();
@@ -74,6 +76,9 @@ public sealed partial class HeadlessApp : IPlatformApplication, IDisposable
         }
         HookPackages();
     }
+
+    [System.Runtime.CompilerServices.UnsafeAccessor(System.Runtime.CompilerServices.UnsafeAccessorKind.StaticMethod, Name = "SetCurrent")]
+    static extern void SetFileSystem([System.Runtime.CompilerServices.UnsafeAccessorType("Microsoft.Maui.Storage.FileSystem, Microsoft.Maui.Essentials")] object? _, IFileSystem? fileSystem);
 
     // A platform makes the page of a ShellContent when it is shown; so does this, on each route change.
     void ShowCurrent()

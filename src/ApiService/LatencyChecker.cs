@@ -17,11 +17,10 @@ public class LatencyChecker
     /// </summary>
     private static readonly List<string> _logBuffer = new();
     /// <summary>
-    /// One static client serves every instance, and each constructor sets its Timeout again.
-    /// HttpClient throws if Timeout is changed after its first request has been sent, so a second
-    /// instance built after a test has run fails here.
+    /// One static client serves every instance; its Timeout is set once, as HttpClient allows no
+    /// change after its first request.
     /// </summary>
-    private static readonly HttpClient _httpClient = new();
+    private static readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     private readonly IUserInfoContainer _userInfoContainer;
 
@@ -29,7 +28,6 @@ public class LatencyChecker
     {
         _userInfoContainer = userInfoContainer;
         this.serverLogger = serverLogger;
-        _httpClient.Timeout = TimeSpan.FromSeconds(10);
     }
 
     public async Task LogBestVideoUrlAsync(

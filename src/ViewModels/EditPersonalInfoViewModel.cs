@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Maui.Views;
 using LantaVia.ApiService.NetworkModels;
-using LantaVia.Extenstions;
 using LantaVia.ApiService.NetworkServices;
 using LantaVia.Config;
 using LantaVia.Constants;

@@ -32,6 +32,13 @@ public static class ServerRunner
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
         var app = builder.Build();
         ServerState state = null!;
+        // Counts requests in flight, so a test can wait for the app to go quiet before it closes it.
+        app.Use(async (ctx, next) =>
+        {
+            Interlocked.Increment(ref state.InFlight);
+            try { await next(); }
+            finally { state.LastRequestEnded = DateTime.UtcNow; Interlocked.Decrement(ref state.InFlight); }
+        });
         Api.Map(app, () => state);
         await app.StartAsync();
         var bound = new Uri(app.Urls.First()).Port;

@@ -46,6 +46,8 @@ public sealed class ServerState
     public string BaseUrl => $"https://{Host}/";
     public JsonObject Seed { get; }
     /// <summary>V header below this → V0002 (skippable); below ForcedMinVersion → V0003.</summary>
+    public int InFlight;
+    public DateTime LastRequestEnded;
     public int MinVersion { get; set; }
     public int ForcedMinVersion { get; set; }
     public List<Student> Students { get; } = new();

@@ -15,7 +15,7 @@ namespace LantaVia.Utils
         }
         private readonly string _appDataPath = FileSystem.Current.AppDataDirectory;
         private readonly string _additionalLiveClassesLogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LiveClasses", "logs");
-        private readonly string _additionalVideoPlayerLogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LiveClasses", "logs");
+        private readonly string _additionalVideoPlayerLogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Player", "logs");
 
         public LogFileCompressor() { }
         public async Task<string> CompressAndSaveLatestLogsAndReturnPath(string userId, CompressLogMode logMode = CompressLogMode.Normal)

@@ -175,6 +175,9 @@ namespace LantaVia.Utils
         }
         static string GetWindowsVersion()
         {
+            // The registry is Windows-only (it throws elsewhere); off Windows the generic text stands.
+            if (!OperatingSystem.IsWindows())
+                return "Unknown Windows Version";
             // Registry.GetValue returns the default "Unknown" when the value is missing and null
             // when the key is missing. Only null or empty results fall through to the generic
             // text.
@@ -202,6 +205,9 @@ namespace LantaVia.Utils
         static ulong GetTotalRAM()
         {
             ulong totalRAM = 0;
+            // WMI is Windows-only (it throws elsewhere); off Windows the result stays 0.
+            if (!OperatingSystem.IsWindows())
+                return totalRAM;
             using (var searcher = new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem"))
             {
                 foreach (var obj in searcher.Get())

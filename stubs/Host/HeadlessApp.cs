@@ -41,6 +41,9 @@ public sealed partial class HeadlessApp : IPlatformApplication, IDisposable
     HeadlessApp(Func<Action<MauiAppBuilder>?, MauiApp> create, Action<MauiAppBuilder>? configure)
     {
         Directory.CreateDirectory(DataDir);
+        // The log zips go to Documents, which Windows always has; where the user has none, the data folder holds it.
+        if (!Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents")))
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Directory.CreateDirectory(Path.Combine(DataDir, "Documents")).FullName);
         DispatcherProvider.SetCurrent(InlineDispatcher.Instance); // before building: BindableObjects take it when made
         var fileSystem = new DataFileSystem(DataDir);
         SetFileSystem(null, fileSystem); // as on Windows, FileSystem.Current works while the app is being built

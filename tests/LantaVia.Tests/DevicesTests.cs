@@ -34,7 +34,10 @@ public abstract class DeviceTest : AppTest, IDisposable
         return dev;
     }
 
-    protected string Text(string name) => HeadlessApp.TextOf(App.Find(name)) ?? "";
+    /// <summary>
+    /// Waits for the named element to show the text; lists are rebuilt off the test's thread.
+    /// </summary>
+    protected Task UntilText(string name, string text, int row = 0) => Until(() => Shown(name, row) is { } e && HeadlessApp.TextOf(e) == text);
 
     /// <summary>
     /// The named element (in list row n), or null while it is not on the screen.
@@ -93,8 +96,8 @@ public class NewDeviceTests() : DeviceTest("TEST-NEW-DESK")
         Student.SessionDevice = SeedLaptop;
         await SignIn();
         await UntilPage<GenericDeviceErrors>();
-        Assert.Equal("Error code: D0003", Text("errorCodeLabel"));
-        Assert.Equal("Old Desk", Text("registeredDeviceNameLabel"));
+        await UntilText("errorCodeLabel", "Error code: D0003");
+        await UntilText("registeredDeviceNameLabel", "Old Desk");
         Tap("unregisterButton");
         await UntilPage<DeviceRegistration>();
         Assert.DoesNotContain(Student.Devices, d => d.Name == "Old Desk");
@@ -117,7 +120,7 @@ public class NewDeviceTests() : DeviceTest("TEST-NEW-DESK")
         Student.RemainingDeviceChanges = 0;
         await SignIn();
         await UntilPage<GenericDeviceErrors>();
-        Assert.Equal("Error code: D0001", Text("errorCodeLabel"));
+        await UntilText("errorCodeLabel", "Error code: D0001");
         Assert.False(Shows("unregisterButton"));
     }
 }
@@ -142,7 +145,7 @@ public class DevicesTests : DeviceTest
         await OpenRegisteredDevices();
         Assert.Equal(["Study Laptop", null, null], Vm.DeviceChangeDetails.Devices.Select(d => d.Device_name));
         Assert.Equal(["C", "M", "T"], Vm.DeviceChangeDetails.Devices.Select(d => d.Device_type));
-        Assert.Equal("Remaining device changes: 3", Text("remainingChangesLabel"));
+        await UntilText("remainingChangesLabel", "Remaining device changes: 3");
         Assert.Contains(Vm.DeviceChangeDetails.Device_request_history, h => h.Device_request_type == "REGISTER" && h.Device_name == "Study Laptop");
     }
 
@@ -158,7 +161,7 @@ public class DevicesTests : DeviceTest
         await Until(() => Vm.DeviceChangeDetails.Devices.All(d => d.Device_name != "Old Desk"));
         Assert.DoesNotContain(desk, Student.Devices);
         Assert.Equal("Replaced with a new device", desk.Comment);
-        Assert.Equal("Remaining device changes: 2", Text("remainingChangesLabel"));
+        await UntilText("remainingChangesLabel", "Remaining device changes: 2");
     }
 
     [Fact]
@@ -185,15 +188,17 @@ public class DevicesTests : DeviceTest
         Tap("deviceMenuButton", row: 2);
         await Until(() => !desk.IsActive && Shown("deviceStatusLabel", 2) is Label { Text: "Inactive" });
         Assert.Contains("'DISABLE DEVICE' 'Are you sure you want to DISABLE 'Old Desk'?'", LastAlert());
+        await Quiet();
 
         Tap("registerCheckBox", row: 2);
         Tap("No");
         await Quiet();
         Assert.True(desk.IsRegistered);
-        Assert.True(((CheckBox)App.Find("registerCheckBox", 2)).IsChecked);
+        Assert.True(Shown("registerCheckBox", 2) is CheckBox { IsChecked: true });
         Tap("registerCheckBox", row: 2);
         Tap("Yes");
         await Until(() => !desk.IsRegistered && Shown("registerCheckBox", 2) is CheckBox { IsChecked: false });
+        await Quiet();
 
         App.Dialogs.ActionSheetAnswers.Enqueue("\u2716 REMOVE");
         Tap("deviceMenuButton", row: 2);
@@ -212,13 +217,13 @@ public class DevicesTests : DeviceTest
         laptop.IsActive = false;
         await GoTo("//Home");
         await UntilPage<GenericDeviceErrors>();
-        Assert.Equal("Error code: D0005", Text("errorCodeLabel"));
+        await UntilText("errorCodeLabel", "Error code: D0005");
 
         laptop.IsActive = true;
         laptop.Type = "M";
         await GoTo("//Home");
         await UntilPage<DeviceMismatch>();
-        Assert.Equal("Study Laptop", Text("registeredDeviceNameLabel"));
+        await UntilText("registeredDeviceNameLabel", "Study Laptop");
     }
 
     [Fact]

@@ -36,9 +36,8 @@ namespace LantaVia.Utils
                         {
                             writer.AutoFlush = true;
                             await writer.WriteLineAsync(arguments);
+                            await server.FlushAsync();  // Ensure all data is sent before closing
                         }
-
-                        await server.FlushAsync();  // Ensure all data is sent before closing
                     }
                 }
             }

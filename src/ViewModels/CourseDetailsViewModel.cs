@@ -1033,7 +1033,7 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
         OnPropertyChanged("CourseDetailsList");
     }
     /// <summary>
-    /// Truncates CoursPath to end at the clicked folder, rebuilds the request path with the same
+    /// Truncates CoursPath, and the breadcrumb names with it, to end at the clicked folder, rebuilds the request path with the same
     /// three-segment rule and reloads the listing; an id not in the path does nothing.
     /// </summary>
     [RelayCommand]
@@ -1051,6 +1051,7 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
                 {
                     CoursPath.RemoveAt(i);
                 }
+                while (BreadcrumbsFolderNames.Count > CoursPath.Count) RemoveFolderNameInBreadCrums();
                 OnPropertyChanged("CoursPath");
                 
                 if (CoursPath.Count <= 3)

@@ -162,7 +162,7 @@ static class Api
                 })),
                 wm_data = it.Type == "STUDY_MATERIAL" ? c.St.Seed["wm_data"] : null,
                 slug = Regex.Replace(it.Name.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-'),
-                is_live_class_expired = (bool?)null, start_date_time = co["start_date_time"], expiry_date_time = Iso(expiry),
+                is_live_class_expired = it.Type == "LIVE_CLASS" ? expiry < c.Now : (bool?)null, start_date_time = o["start"] ?? co["start_date_time"], expiry_date_time = Iso(expiry),
             },
         };
     }

@@ -11,6 +11,7 @@ public class LiveClassLauncher
     private UniqueIdHelper _uniqueIdHelper;
     private ProcessLauncher _launcher;
     private NamedPipeServer _pipeServer;
+    private static NamedPipeServer _lastPipeServer; // each page makes its own launcher; the previous one's server must not answer the next app
     private Task _launcherTask;
     public LiveClassLauncher(ServerLogger errorLogReporter, Microsoft.Extensions.Logging.ILogger logger , ISmallDataStorage storage, UniqueIdHelper uniqueIdHelper)
     {
@@ -94,7 +95,8 @@ public class LiveClassLauncher
             var startingArgument = liveClassId + "|#|#|" + token + "|#|#|" + orgId + "|#|#|" + userId + "|#|#|" + uniqueMachineId + "|#|#|" + phoneNumber + "|#|#|" + nameOfUser;
             if(_pipeServer == null){
                 // The pipe server starts before the process, so the child can connect right away.
-                _pipeServer = new NamedPipeServer("LiveClasses");
+                _lastPipeServer?.StopServer();
+                _pipeServer = _lastPipeServer = new NamedPipeServer("LiveClasses");
                 _launcherTask = Task.Run(() => _pipeServer.StartServerAsync(startingArgument));
             }
 

@@ -36,6 +36,7 @@ public abstract class AppTest : IDisposable
     /// </summary>
     protected HeadlessApp Start()
     {
+        Quiet(800).Wait();
         Environment.SetEnvironmentVariable("LANTAVIA_DATA", DataDir);
         HeadlessApp app = null!;
         CatchingContext.Run(() => app = HeadlessApp.Start(MauiProgram.CreateMauiApp));
@@ -58,7 +59,7 @@ public abstract class AppTest : IDisposable
     /// </summary>
     protected void Restart()
     {
-        Quiet().Wait();
+        Quiet(800).Wait();
         App.Dispose();
         App = Start();
     }
@@ -85,13 +86,17 @@ public abstract class AppTest : IDisposable
     }
 
     /// <summary>
-    /// Waits until the app has no request at the server and has sent none for a moment.
+    /// Waits until the app has no request at the server and has sent none for a moment. The
+    /// Essentials facades (secure storage, Shell.Current) are process-wide, so an app is closed, and
+    /// the next one started, only when the last one has gone quiet.
     /// </summary>
-    protected static async Task Quiet()
+    protected static async Task Quiet(int idleMs = 300)
     {
-        var end = DateTime.UtcNow.AddSeconds(5);
+        if (HeadlessApp.Server == null)
+            return;
+        var end = DateTime.UtcNow.AddSeconds(8);
         do await Task.Delay(100);
-        while (DateTime.UtcNow < end && (Server.InFlight > 0 || DateTime.UtcNow - Server.LastRequestEnded < TimeSpan.FromMilliseconds(300)));
+        while (DateTime.UtcNow < end && (Server.InFlight > 0 || DateTime.UtcNow - Server.LastRequestEnded < TimeSpan.FromMilliseconds(idleMs)));
     }
 
     protected string LastAlert() => App.Dialogs.Log.LastOrDefault() ?? "";
@@ -112,7 +117,7 @@ public abstract class AppTest : IDisposable
 
     public void Dispose()
     {
-        Quiet().Wait();
+        Quiet(800).Wait();
         App.Dispose();
         try { Directory.Delete(DataDir, true); } catch (IOException) { }
     }

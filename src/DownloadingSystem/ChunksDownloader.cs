@@ -160,12 +160,13 @@ namespace LantaVia.DownloadingSystem
 
                 for (int i = 0; i < request.Url.Length; i++)
                 {
+                    var activeIndex = -1;
                     try
                     {
                         // Mirrors that failed once are skipped for the rest of this run by every
-                        // worker, because failedUrls is shared and is not reset per chunk. Once
-                        // all mirrors are marked, nothing is attempted for that chunk.
-                        var activeIndex = (workingUrlIndex != -1) ? workingUrlIndex : (!failedUrls.Contains(i) ? i : -1);
+                        // worker, because failedUrls is shared; the last mirror is always tried, so
+                        // each pass ends in the retry bookkeeping below.
+                        activeIndex = (workingUrlIndex != -1) ? workingUrlIndex : (!failedUrls.Contains(i) || i == request.Url.Length - 1 ? i : -1);
                         if (activeIndex == -1)
                             continue;
 
@@ -194,7 +195,7 @@ namespace LantaVia.DownloadingSystem
                     }
                     catch (Exception ex)
                     {
-                        failedUrls.Add(i);
+                        failedUrls.Add(activeIndex);
                         _logger.LogError(ex, $"Download failed for {request.FileName.Split("/").Last()} : {i}: {ex.Message}");
                         await _serverLogger.LogError($"Download failed for {i}: {ex.Message} {request.FileName}", ex.ToString());
                         workingUrlIndex = -1;
@@ -202,6 +203,8 @@ namespace LantaVia.DownloadingSystem
                         // failed, so one pass over all mirrors counts as one retry.
                         if (i == request.Url.Length - 1)
                         {
+                            // Every mirror failed for this chunk: they are all tried again on its retry.
+                            failedUrls.Clear();
                             _consecutiveFailingLimit--;
                             request.RetryCount++;
                             _logger.LogError($"Download failed ({request.FileName.Split("/").Last()}), retry {request.RetryCount}: {ex.Message}");
@@ -260,10 +263,8 @@ namespace LantaVia.DownloadingSystem
                     var isValid = await HashHelper.ValidateSha256Async(memoryStream, downloadRequest.DataPair.hash, _cancellationTokenSource.Token);
                     if (!isValid)
                     {
-                        // On a hash mismatch the request is re-enqueued here, then the throw is
-                        // caught a few lines below, so the caller still counts this attempt as a
-                        // success.
-                        _downloadQueue.Enqueue(downloadRequest);
+                        // A hash mismatch fails this attempt: the caller moves on to the next
+                        // mirror and re-enqueues the chunk once every mirror has failed.
                         _logger.LogError("Hash mismatch for " + downloadRequest.FileName.Split("/").Last() + ". Re-enqueued for retry.");
                         await _serverLogger.LogError("Hash mismatch for " + downloadRequest.FileName + ". Re-enqueued");
                         throw new InvalidOperationException("Hash mismatch. File corrupted or tampered.");
@@ -276,12 +277,12 @@ namespace LantaVia.DownloadingSystem
                     await verifiedFile.FlushAsync(_cancellationTokenSource.Token);
                     // The total is updated from several workers without synchronization.
                     totalDownloadedBytes += verifiedFile.Length;
-                    await MainThread.InvokeOnMainThreadAsync(() => ReportProgress(downloadRequest.DestinationFolder, _totalDownloads));
                 }
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Error validating file " + downloadRequest.FileName.Split("/").Last() + ": " + ex.Message);
                     await _serverLogger.LogError("Error validating file " + downloadRequest.FileName + ": " + ex.Message, ex.ToString());
+                    throw;
                 }
             });
         }
@@ -340,6 +341,7 @@ namespace LantaVia.DownloadingSystem
             permanentlyFailed.Clear();
             _consecutiveFailingLimit = 3;
             workingUrlIndex = -1;
+            failedUrls.Clear();
             _cancellationTokenSource = new CancellationTokenSource();
 
             var db = await _db.GetDatabaseInstance();

@@ -184,6 +184,7 @@ namespace LantaVia.DownloadingSystem
             }
 
             Console.WriteLine("All URLs failed.");
+            DownloadFailed(this, new DownloadFailedEventArgs());
         }
 
         private async Task DownloadFileAsync(string url, CancellationToken cancellationToken)
@@ -255,7 +256,9 @@ namespace LantaVia.DownloadingSystem
                     if (_totalFileSize > 0)
                     {
                         double progressPercent = (double)_downloadedBytes / _totalFileSize * 100;
-                        DownloadProgressChanged(this, new DownloadProgressChangedEventsArgs(progressPercent, _downloadedBytes));
+                        // 100 % is reported below, once the file is written.
+                        if (progressPercent < 100)
+                            DownloadProgressChanged(this, new DownloadProgressChangedEventsArgs(progressPercent, _downloadedBytes));
                         // This is an exact comparison, so the save runs only when the byte count
                         // equals the total.
                         if (progressPercent == 100)
@@ -280,10 +283,13 @@ namespace LantaVia.DownloadingSystem
                                     _buffer.Dispose();
                                     _buffer = null!;
                                     isDownloaded = true;
+                                    DownloadProgressChanged(this, new DownloadProgressChangedEventsArgs(progressPercent, _downloadedBytes));
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                logger.LogError(ex, "Error saving the downloaded file");
+                                DownloadFailed(this, new DownloadFailedEventArgs());
                             }
                             finally
                             {

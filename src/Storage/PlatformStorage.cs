@@ -86,8 +86,8 @@ namespace LantaVia.Storage
         }
 
         /// <summary>
-        /// Removes only the downloaded zip. Extracted chunks are left in place, and false means the
-        /// zip was missing or could not be deleted.
+        /// Removes the downloaded zip, or, where there is no zip, the chunk folder the chunked
+        /// download writes. False means neither was there or it could not be deleted.
         /// </summary>
         public async Task<bool> DeleteThisFile(string fileId, string courseId)
         {
@@ -97,6 +97,11 @@ namespace LantaVia.Storage
          
             try
             {
+                if (!File.Exists(Path.Combine(BASE_PATH, phoneNumber, courseId, fileId + ".zip")) && Directory.Exists(Path.Combine(BASE_EXTRACTED_PATH, phoneNumber, courseId, fileId)))
+                {
+                    Directory.Delete(Path.Combine(BASE_EXTRACTED_PATH, phoneNumber, courseId, fileId), true);
+                    return true;
+                }
                 if (File.Exists(Path.Combine(BASE_PATH, phoneNumber, courseId, fileId + ".zip")))
                 {
                     try

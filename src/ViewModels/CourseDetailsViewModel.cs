@@ -369,6 +369,7 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
         if (CurrentDownloadingItemId != downloader.GetCurrentDownloadingFileId())
         {
             downloader.DownloadProgressChanged += ProgressChanged;
+            downloader.DownloadFailed += VideoDownloadFailed;
             downloader.QueueDownload(fileToDownload.Id, [fileToDownload.File_url!, ..fileToDownload.Alternate_file_url_list]);
         if (fileToDownload.File_url != null)
         {
@@ -510,8 +511,8 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
     }
 
     /// <summary>
-    /// Completion is detected only when the percentage is exactly 100. Reaching it sends
-    /// "completed", detaches the progress handler, saves the database record, and logs a video or
+    /// Completion is detected when the percentage reaches 100. Reaching it detaches the progress
+    /// handler, saves the database record, sends "completed", and logs a video or
     /// study material download event using CurrentProcessingItem.
     /// </summary>
     public async void ChangeDownloadProgressPercentage(string itemId,double downloadPercentage)
@@ -521,20 +522,21 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
             DownloadPercentage = downloadPercentage/100;
             // Any value below 100 sets Running unless a download is currently Paused, so a pause
             // set by the user survives later progress events.
-            if (Math.Abs((downloadPercentage / 100)- 1) == 0)
+            if (downloadPercentage >= 100)
             {
                 Console.WriteLine(downloadPercentage);
                 DownloadingStatus = DownloadStatus.Completed;
+                    downloader.DownloadProgressChanged -= ProgressChanged;
+                    downloader.DownloadFailed -= VideoDownloadFailed;
+                    // Saved before "completed" is sent, so the list the page reloads on it finds the row.
+                    await db.SaveDownloadedFileInfoAsync(new DownloadedFileModel() { Id = itemId ?? "none" });
                 WeakReferenceMessenger.Default.Send(new DownloadCompleteMessage
                 {
                     message = "completed"
                 });
-                    downloader.DownloadProgressChanged -= ProgressChanged;
-                    await db.SaveDownloadedFileInfoAsync(new DownloadedFileModel() { Id = itemId ?? "none" });
 
                 if (DownloadingItemType.Contains("VIDEO"))
                 {
-                    downloader.DownloadFailed -= VideoDownloadFailed;
                     loggerApiService.VideoPlayerEvents(new VideoLogModel()
                     {
                         Course_id = CurrentProcessingItem.Course_id,
@@ -900,7 +902,7 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
             }
             if (DownloadingItemType.Contains("STUDY_MATERIAL"))
             {
-                MarkNotDownloaded(itemId);
+                MarkStudyMaterialNotDownloaded(itemId);
             }
             return deletionStatus;
         }

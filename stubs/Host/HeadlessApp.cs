@@ -121,6 +121,7 @@ public sealed partial class HeadlessApp : IPlatformApplication, IDisposable
             if (Directory.Exists(bin) && !path.Split(Path.PathSeparator).Contains(bin))
                 Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
             Environment.SetEnvironmentVariable("LANTAVIA_HOST_PID", Environment.ProcessId.ToString()); // stand-ins end with us
+            PdfSharp.Fonts.GlobalFontSettings.FontResolver = new HostFontResolver(); // Windows has Arial; see Fonts.cs
             if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LANTAVIA_API_URL"))) return;
             Server = Task.Run(() => ServerRunner.StartAsync()).GetAwaiter().GetResult();
             Environment.SetEnvironmentVariable("LANTAVIA_API_URL", Server.BaseUrl); // the app's ApiClient reads it

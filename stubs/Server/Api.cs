@@ -560,11 +560,12 @@ static class Api
             kind is "qr" or "br" ? Results.File(kind == "qr" ? Blobs.Png("qr" + sid, 16, 16, 4) : Blobs.Png("br" + sid, 24, 6, 4), "image/png") : Results.NotFound());
         app.MapGet("/media/img/{id}.png", (string id) => Results.File(Blobs.Png(id, 16, 10, 8), "image/png"));
         app.MapGet("/mirror/speedtest.bin", () => Results.File(state().MirrorTestFile, "application/octet-stream", enableRangeProcessing: true));
-        app.MapGet("/{video}/{chunk}", (HttpContext hc, string video, string chunk) =>
+        app.MapGet("/{video}/{chunk}", async (HttpContext hc, string video, string chunk) =>
         {
             if (!state().Chunks.TryGetValue(video, out var list)) return WebPage(hc, state());
             var ch = list.Find(x => x.Path == $"/{video}/{chunk}");
             if (ch.Data == null) return Results.NotFound();
+            if (state().BeforeChunk is { } hold) await hold(ch.Path);
             return state().Hds.TryGetValue(hc.Request.Headers["hds"].ToString(), out var v) && v == video
                 ? Results.File(ch.Data, "application/octet-stream", enableRangeProcessing: true) : Results.StatusCode(403);
         });

@@ -68,6 +68,8 @@ public sealed class ServerState
     internal readonly ConcurrentDictionary<string, string> Hds = new();
     internal readonly Dictionary<string, byte[]> Pdfs = new();
     internal readonly Dictionary<string, List<(string Path, byte[] Data, string Hash)>> Chunks = new();
+    /// <summary>Awaited with a chunk's path before the mirror serves it (a test holds a chunk back with it); null: served at once.</summary>
+    public Func<string, Task>? BeforeChunk { get; set; }
     internal readonly byte[] MirrorTestFile = RandomNumberGenerator.GetBytes(512 * 1024);
     internal readonly SemaphoreSlim Gate = new(1, 1);
     readonly Dictionary<string, string> lastOtp = new();

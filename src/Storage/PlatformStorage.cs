@@ -17,10 +17,10 @@ namespace LantaVia.Storage
         /// "StudyMaterial" and "StudyMaterialProcessed" can appear as course folders only if they
         /// sit at that level.
         /// </summary>
-        public static readonly string BASE_PATH = Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix");
-        public static readonly string BASE_STUDY_MATERIAL_PATH = Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix", "StudyMaterial");
-        public static readonly string BASE_STUDY_MATERIAL_PROCESSED_PATH = Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix", "StudyMaterialProcessed");
-        public static readonly string BASE_EXTRACTED_PATH = Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRixExtracted");
+        public static string BASE_PATH => Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix");
+        public static string BASE_STUDY_MATERIAL_PATH => Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix", "StudyMaterial");
+        public static string BASE_STUDY_MATERIAL_PROCESSED_PATH => Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix", "StudyMaterialProcessed");
+        public static string BASE_EXTRACTED_PATH => Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRixExtracted");
 
 
         private DatabaseFactory dlp;

@@ -30,6 +30,12 @@ public class DownloadsTests : AppTest
         catch (InvalidOperationException) { return false; }
     }
 
+    string? Status()
+    {
+        try { return HeadlessApp.TextOf(App.Find("downloadStatusLabel")); }
+        catch (InvalidOperationException) { return null; }
+    }
+
     async Task OpenCourse(bool signIn = true)
     {
         if (signIn) await SignIn();
@@ -78,16 +84,16 @@ public class DownloadsTests : AppTest
         {
             await OpenCourse();
             Tap("downloadButton", RowOf("Course Orientation"));
-            await Until(() => HeadlessApp.TextOf(App.Find("downloadStatusLabel")) == "Running");
+            await Until(() => Status() == "Running");
             Tap("pauseButton");
-            Assert.Equal("Paused", HeadlessApp.TextOf(App.Find("downloadStatusLabel")));
+            Assert.Equal("Paused", Status());
             Tap("resumeButton");
-            Assert.Equal("Running", HeadlessApp.TextOf(App.Find("downloadStatusLabel")));
+            Assert.Equal("Running", Status());
             Assert.Single(Directory.GetFiles(Chunks));
 
             Tap("cancelButton");
             await Until(() => !Directory.Exists(Chunks) && Shown("downloadButton", "Course Orientation"));
-            Assert.False(Shown("downloadStatusLabel", "Course Orientation"));
+            Assert.Null(Status());
         }
         finally
         {

@@ -24,6 +24,8 @@ public class DownloadsTests : AppTest
 
     int RowOf(string text) => App.Screen().SelectMany(s => s.Nodes).First(n => HeadlessApp.TextOf(n.Element) == text).Row;
 
+    bool Has(string text) => App.Screen().SelectMany(s => s.Nodes).Any(n => HeadlessApp.TextOf(n.Element) == text);
+
     bool Shown(string target, string rowText)
     {
         try { App.Find(target, RowOf(rowText)); return true; }
@@ -40,9 +42,10 @@ public class DownloadsTests : AppTest
     {
         if (signIn) await SignIn();
         await UntilPage<Courses>();
-        Tap(null!, 1);
+        await Until(() => Has("General Studies Foundation 2026"));
+        Tap("General Studies Foundation 2026");
         await UntilPage<CourseDetails>();
-        await Until(() => App.Screen().SelectMany(s => s.Nodes).Any(n => HeadlessApp.TextOf(n.Element) == "Syllabus.pdf"));
+        await Until(() => Has("Syllabus.pdf"));
     }
 
     async Task DownloadVideo(string title = "Course Orientation")

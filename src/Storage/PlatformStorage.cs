@@ -17,10 +17,10 @@ namespace LantaVia.Storage
         /// "StudyMaterial" and "StudyMaterialProcessed" can appear as course folders only if they
         /// sit at that level.
         /// </summary>
-        public static readonly string BASE_PATH = Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix");
-        public static readonly string BASE_STUDY_MATERIAL_PATH = Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix", "StudyMaterial");
-        public static readonly string BASE_STUDY_MATERIAL_PROCESSED_PATH = Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix", "StudyMaterialProcessed");
-        public static readonly string BASE_EXTRACTED_PATH = Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRixExtracted");
+        public static string BASE_PATH => Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix");
+        public static string BASE_STUDY_MATERIAL_PATH => Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix", "StudyMaterial");
+        public static string BASE_STUDY_MATERIAL_PROCESSED_PATH => Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRix", "StudyMaterialProcessed");
+        public static string BASE_EXTRACTED_PATH => Path.Combine(FileSystem.Current.AppDataDirectory, "LorveRixExtracted");
 
 
         private DatabaseFactory dlp;
@@ -86,8 +86,8 @@ namespace LantaVia.Storage
         }
 
         /// <summary>
-        /// Removes only the downloaded zip. Extracted chunks are left in place, and false means the
-        /// zip was missing or could not be deleted.
+        /// Removes the downloaded zip, or, where there is no zip, the chunk folder the chunked
+        /// download writes. False means neither was there or it could not be deleted.
         /// </summary>
         public async Task<bool> DeleteThisFile(string fileId, string courseId)
         {
@@ -97,6 +97,11 @@ namespace LantaVia.Storage
          
             try
             {
+                if (!File.Exists(Path.Combine(BASE_PATH, phoneNumber, courseId, fileId + ".zip")) && Directory.Exists(Path.Combine(BASE_EXTRACTED_PATH, phoneNumber, courseId, fileId)))
+                {
+                    Directory.Delete(Path.Combine(BASE_EXTRACTED_PATH, phoneNumber, courseId, fileId), true);
+                    return true;
+                }
                 if (File.Exists(Path.Combine(BASE_PATH, phoneNumber, courseId, fileId + ".zip")))
                 {
                     try

@@ -1293,7 +1293,7 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
             var response = await courseApiService.SubmitMainsTestPracticeForm(request, CourseDetail.Id);
             if (response?.Status is Status.Success && response.Data != null)
             {
-                MainsPracticeFileUploadStatus = FileUploadStatus.Success.ToString();
+                MainsPracticeFileUploadStatus = FileUploadStatus.None.ToString();
                 MainsPracticeUploadedFileResponse.File_id = string.Empty;
                 MainsPracticeUploadedFileResponse.FileSize = 0;
                 MainsPracticeUploadedFileResponse.FileName = string.Empty;

@@ -29,7 +29,14 @@ public static class MauiProgram
         builder
             .UseMauiApp<App>()
             .UseMauiCommunityToolkit()
-            .ConfigureSyncfusionToolkit();
+            .ConfigureSyncfusionToolkit()
+            .ConfigureMauiHandlers(handlers =>
+            {
+#if WINDOWS
+                // The web tests' web view adds the token to its requests and filters navigation.
+                handlers.AddHandler<LantaVia.CustomViews.CustomWebview, LantaVia.CustomViews.CustomWebViewHandler>();
+#endif
+            });
 
         var services = builder.Services;
         services.AddSingleton<ISmallDataStorage, SecureSmallDataStorage>();

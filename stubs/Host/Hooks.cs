@@ -24,6 +24,7 @@ public sealed partial class HeadlessApp
         PopupHost.Shown -= OnPopupShown;
         PopupHost.Closed -= OnPopupClosed;
         CommonOpenFileDialog.Answer = null;
+        foreach (var popup in PopupHost.Open.ToList()) popup.Close(); // the popup list outlives the app
     }
 
     void OnPopupShown(Popup p)

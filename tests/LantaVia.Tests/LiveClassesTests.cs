@@ -27,9 +27,20 @@ public class LiveClassesTests : AppTest
     /// </summary>
     static string[] PipeFields()
     {
-        using var client = new NamedPipeClientStream(".", "LiveClasses", PipeDirection.InOut);
-        client.Connect(10_000);
-        return new StreamReader(client).ReadLine()!.Split("|#|#|");
+        // A server being replaced may drop a client that reached it just before it stopped.
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                using var client = new NamedPipeClientStream(".", "LiveClasses", PipeDirection.InOut);
+                client.Connect(10_000);
+                return new StreamReader(client).ReadLine()!.Split("|#|#|");
+            }
+            catch (IOException) when (attempt < 5)
+            {
+                Thread.Sleep(200);
+            }
+        }
     }
 
     static Process[] Running() => Process.GetProcessesByName(LiveClassApp);

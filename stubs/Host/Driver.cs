@@ -21,6 +21,14 @@ public sealed partial class HeadlessApp
     // numbered on from one section to the next.
     public List<Section> Screen(bool includeHidden = false)
     {
+        // The app may change its tree on another thread while it is read; such a read is done again.
+        for (var attempt = 1; ; attempt++)
+            try { return ReadScreen(includeHidden); }
+            catch (InvalidOperationException) when (attempt < 10) { Thread.Sleep(20); }
+    }
+
+    List<Section> ReadScreen(bool includeHidden)
+    {
         var roots = new List<(string, Element)>();
         if (CurrentPage is { } p) roots.Add(($"page {p.GetType().FullName}  route {Shell.CurrentState?.Location}  title '{p.Title}'", p));
         if (Shell.FlyoutBehavior != FlyoutBehavior.Disabled && Shell.FlyoutContent is Element f) roots.Add(("flyout", f));

@@ -22,10 +22,6 @@ public partial class Chat : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        var hasUrl = await viewModel.SetupChatUrls();
-        if (hasUrl)
-            webview.Source = infoContainer.getExternalUrl();
-        webview.IsVisible = hasUrl;
-        notingToLoad.IsVisible = !hasUrl;
+        await ExternalWebPage.Show(viewModel.SetupChatUrls, webview, notingToLoad, infoContainer);
     }
 }

@@ -35,17 +35,7 @@ public partial class McqTestPage : ContentPage
     {
         try
         {
-            if (await viewModel.FetchExternalToken())
-            {
-                webview.Source = infoContainer.getExternalUrl();
-                notingToLoad.IsVisible = false;
-                webview.IsVisible = true;
-            }
-            else
-            {
-                webview.IsVisible = false;
-                notingToLoad.IsVisible = true;
-            }
+            await ExternalWebPage.Show(viewModel.FetchExternalToken, webview, notingToLoad, infoContainer);
         }
         catch (Exception) { }
     }

@@ -25,17 +25,7 @@ public partial class PrelimsTest : ContentPage
         base.OnAppearing();
         try
         {
-            if (await viewModel.FetchExternalToken())
-            {
-                webview.Source = infoContainer.getExternalUrl();
-                notingToLoad.IsVisible = false;
-                webview.IsVisible = true;
-            }
-            else
-            {
-                webview.IsVisible = false;
-                notingToLoad.IsVisible = true;
-            }
+            await ExternalWebPage.Show(viewModel.FetchExternalToken, webview, notingToLoad, infoContainer);
         }
         catch (Exception) { }
     }

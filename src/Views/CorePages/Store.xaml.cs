@@ -24,10 +24,6 @@ public partial class Store : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        var hasUrl = await viewModel.SetUrlInfo();
-        if (hasUrl)
-            webview.Source = infoContainer.getExternalUrl();
-        webview.IsVisible = hasUrl;
-        notingToLoad.IsVisible = !hasUrl;
+        await ExternalWebPage.Show(viewModel.SetUrlInfo, webview, notingToLoad, infoContainer);
     }
 }

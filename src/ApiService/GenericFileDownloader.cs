@@ -58,11 +58,18 @@ public partial class GenericFileDownloader : ObservableObject, ISingleFileDownlo
 
     /// <summary>
     /// Must run before DownloadFile, which uses the service created here; each call builds a fresh
-    /// service and leaves the previous one undisposed.
+    /// service and disposes the previous one, detached from its handlers.
     /// </summary>
     public void QueueDownload(string downloadingItemId)
     {
         DownloadingItemId = downloadingItemId;
+        if (downloader != null)
+        {
+            downloader.DownloadStarted -= OnDownloadStarted;
+            downloader.ChunkDownloadProgressChanged -= OnDownloadProgressChanged;
+            downloader.DownloadFileCompleted -= OnDownloadFileCompleted;
+            downloader.Dispose();
+        }
         downloader = new DownloadService(DownloadOpt);
         downloader.DownloadStarted += OnDownloadStarted;
         downloader.ChunkDownloadProgressChanged += OnDownloadProgressChanged;
@@ -72,23 +79,31 @@ public partial class GenericFileDownloader : ObservableObject, ISingleFileDownlo
     private void OnDownloadFileCompleted(object? sender, AsyncCompletedEventArgs e)
     {
         DownloadingItemId = "";
-        // A cancelled download still ends in the Completed status, and only uncancelled ones
-        // report the final progress event.
+        // A cancelled download ends in the Stopped status and a failed one in Failed, with
+        // DownloadFailed raised; only completed ones report the final progress event.
         if (e.Cancelled)
         {
-            this.CurrentDownloadStatus = DownloadStatus.Completed;
+            this.CurrentDownloadStatus = DownloadStatus.Stopped;
+            return;
+        }
+        if (e.Error != null)
+        {
+            _logger.LogWarning(e.Error, "download failed");
+            this.CurrentDownloadStatus = DownloadStatus.Failed;
+            DownloadFailed?.Invoke(this, new DownloadFailedEventArgs());
             return;
         }
         this.CurrentDownloadStatus = DownloadStatus.Completed;
         DownloadedFileModel downloadedFileModel = new DownloadedFileModel();
         // DownloadingItemId was cleared above, so this id is always an empty string.
         downloadedFileModel.Id = this.DownloadingItemId;
-        // The completion is published as a progress event at 100 percent carrying the total size;
-        // DownloadCompletedChanged is never raised here.
+        // The completion is published as a progress event at 100 percent carrying the total size,
+        // then as DownloadCompletedChanged.
         DownloadProgressChanged?.Invoke(
             this,
             new DownloadProgressChangedEventsArgs(100, this.TotalByteSize)
         );
+        DownloadCompletedChanged?.Invoke(this, new DownloadCompletedChangedEventsArgs());
     }
 
     private void OnDownloadProgressChanged(
@@ -131,7 +146,7 @@ public partial class GenericFileDownloader : ObservableObject, ISingleFileDownlo
         string directoryPath = null;
 
         // Zip files go to LorveRix/mobile/courseId and pdf files to
-        // LorveRix/StudyMaterial/mobile/courseId. Any other extension leaves the path null.
+        // LorveRix/StudyMaterial/mobile/courseId. Any other extension fails the download.
         if (extenstion.Contains(".zip"))
         {
             directoryPath = Path.Combine(
@@ -150,6 +165,11 @@ public partial class GenericFileDownloader : ObservableObject, ISingleFileDownlo
                 mobile,
                 courseId
             );
+        }
+        else
+        {
+            DownloadFailed?.Invoke(this, new DownloadFailedEventArgs());
+            return;
         }
 
         // Check if the directory exists, if not, create it

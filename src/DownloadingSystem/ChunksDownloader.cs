@@ -166,7 +166,8 @@ namespace LantaVia.DownloadingSystem
                         // Mirrors that failed once are skipped for the rest of this run by every
                         // worker, because failedUrls is shared; the last mirror is always tried, so
                         // each pass ends in the retry bookkeeping below.
-                        activeIndex = (workingUrlIndex != -1) ? workingUrlIndex : (!failedUrls.Contains(i) || i == request.Url.Length - 1 ? i : -1);
+                        lock (failedUrls)
+                            activeIndex = (workingUrlIndex != -1) ? workingUrlIndex : (!failedUrls.Contains(i) || i == request.Url.Length - 1 ? i : -1);
                         if (activeIndex == -1)
                             continue;
 
@@ -177,17 +178,18 @@ namespace LantaVia.DownloadingSystem
                         // budget, one step per success, up to 3.
                         if (_consecutiveFailingLimit < 3)
                         {
-                            _consecutiveFailingLimit++;
+                            Interlocked.Increment(ref _consecutiveFailingLimit);
                             _logger.LogError($"Consecutive index failure {i} {request.FileName.Split("/").Last()}");
                             await _serverLogger.LogNormalMessage($"Consecutive index failure {i} {request.FileName}");
                         }
                         _logger.LogInformation($"Downloaded {request.FileName.Split("/").Last()} successfully: {activeIndex}");
                         break;
                     }
-                    catch (OperationCanceledException ex)
+                    catch (OperationCanceledException ex) when (_cancellationTokenSource.IsCancellationRequested)
                     {
                         // A cancelled attempt is counted as failed but does not mark the mirror as
-                        // bad, and the loop moves on to the next mirror.
+                        // bad, and the loop moves on to the next mirror. A client timeout is no
+                        // cancellation: it fails the mirror below.
                         Interlocked.Increment(ref _failedDownloads);
                         _logger.LogError("Download cancelled " + ex.Message);
                         await _serverLogger.LogNormalMessage("Download cancelled " + ex.Message);
@@ -195,7 +197,8 @@ namespace LantaVia.DownloadingSystem
                     }
                     catch (Exception ex)
                     {
-                        failedUrls.Add(activeIndex);
+                        lock (failedUrls)
+                            failedUrls.Add(activeIndex);
                         _logger.LogError(ex, $"Download failed for {request.FileName.Split("/").Last()} : {i}: {ex.Message}");
                         await _serverLogger.LogError($"Download failed for {i}: {ex.Message} {request.FileName}", ex.ToString());
                         workingUrlIndex = -1;
@@ -204,8 +207,9 @@ namespace LantaVia.DownloadingSystem
                         if (i == request.Url.Length - 1)
                         {
                             // Every mirror failed for this chunk: they are all tried again on its retry.
-                            failedUrls.Clear();
-                            _consecutiveFailingLimit--;
+                            lock (failedUrls)
+                                failedUrls.Clear();
+                            Interlocked.Decrement(ref _consecutiveFailingLimit);
                             request.RetryCount++;
                             _logger.LogError($"Download failed ({request.FileName.Split("/").Last()}), retry {request.RetryCount}: {ex.Message}");
                             await _serverLogger.LogError($"Download failed ({request.FileName}), retry {request.RetryCount}: {ex.Message}", ex.ToString());
@@ -220,7 +224,8 @@ namespace LantaVia.DownloadingSystem
                                 Interlocked.Increment(ref _failedDownloads);
                                 _logger.LogError("Max retries exceeded for " + request.FileName.Split("/").Last() + ". Marking as failed.");
                                 await _serverLogger.LogNormalMessage("Max retries exceeded for " + request.FileName + ".");
-                                permanentlyFailed.Add(request.FileName);
+                                lock (permanentlyFailed)
+                                    permanentlyFailed.Add(request.FileName);
                             }
                             break;
                         }
@@ -275,8 +280,8 @@ namespace LantaVia.DownloadingSystem
                     using var verifiedFile = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
                     await memoryStream.CopyToAsync(verifiedFile, 81920, _cancellationTokenSource.Token);
                     await verifiedFile.FlushAsync(_cancellationTokenSource.Token);
-                    // The total is updated from several workers without synchronization.
-                    totalDownloadedBytes += verifiedFile.Length;
+                    // Several workers add to the total, so the addition is atomic.
+                    Interlocked.Add(ref totalDownloadedBytes, verifiedFile.Length);
                 }
                 catch (Exception ex)
                 {

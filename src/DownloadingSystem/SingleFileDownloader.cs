@@ -204,6 +204,14 @@ namespace LantaVia.DownloadingSystem
             {
                 response.EnsureSuccessStatusCode();
 
+                // A server that ignores the Range sends the whole file again, so the buffered
+                // bytes are dropped and the file is read from its start.
+                if (_downloadedBytes > 0 && response.StatusCode != System.Net.HttpStatusCode.PartialContent)
+                {
+                    _buffer?.SetLength(0);
+                    _downloadedBytes = 0;
+                }
+
                 // The total is worked out once per queued file and then kept across resumes and
                 // mirrors.
                 if (_totalFileSize == -1)
@@ -284,6 +292,7 @@ namespace LantaVia.DownloadingSystem
                                     _buffer = null!;
                                     isDownloaded = true;
                                     DownloadProgressChanged(this, new DownloadProgressChangedEventsArgs(progressPercent, _downloadedBytes));
+                                    DownloadCompletedChanged(this, new DownloadCompletedChangedEventsArgs());
                                 }
                             }
                             catch (Exception ex)

@@ -27,8 +27,9 @@ namespace LantaVia.DownloadingSytem
             try
             {
                 
-                    // A new key pair is made on every call, and the handle is overwritten each
-                    // time.
+                    // A new key pair is made on every call, and the previous one is freed first.
+                    if (pKey != IntPtr.Zero)
+                        LantaVia.DownloadingSystem.NativeOpenSsl.FreeKey(pKey);
                     pKey = LantaVia.DownloadingSystem.NativeOpenSsl.GenerateKey();
                     var publicKey = LantaVia.DownloadingSystem.NativeOpenSsl.GetPublicKey(pKey);
                     GenerateVideoMetadataRequest request = new()

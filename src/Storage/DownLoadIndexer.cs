@@ -30,6 +30,9 @@ namespace LantaVia.Storage
         public Dictionary<string, List<string>> IndexDownloadedFiles(string baseDirPath)
         {
             var result = new ConcurrentDictionary<string, List<string>>();
+            // A user with nothing downloaded yet has no folder, and no courses to index.
+            if (!Directory.Exists(baseDirPath))
+                return [];
 
             // Course folders are enumerated in parallel, so the per-course lists are filled on
             // different threads. The shared result must stay concurrent.
@@ -70,6 +73,8 @@ namespace LantaVia.Storage
         public Dictionary<string, Dictionary<string, bool>> IndexProcessedVideos(string baseDirPath)
         {
             var result = new ConcurrentDictionary<string, Dictionary<string, bool>>();
+            if (!Directory.Exists(baseDirPath))
+                return [];
 
             // Unlike IndexDownloadedFiles, this has no try/catch. An unreadable folder makes
             // Parallel.ForEach throw an AggregateException.
@@ -98,7 +103,7 @@ namespace LantaVia.Storage
 
         /// <summary>
         /// The indexing flag stays true if any scan throws, because nothing resets it on failure. A
-        /// missing base folder makes EnumerateDirectories throw.
+        /// missing base folder gives an empty index.
         /// </summary>
         public void StartIndex(string userIdentifier)
         {

@@ -138,9 +138,9 @@ namespace LantaVia.Storage
             {
                 try
                 {
-                    if (File.Exists(Path.Combine(BASE_EXTRACTED_PATH, phoneNumber, courseId, fileId + ".zip")))
+                    if (Directory.Exists(Path.Combine(BASE_EXTRACTED_PATH, phoneNumber, courseId, fileId + ".zip")))
                     {
-                        File.Delete(Path.Combine(BASE_EXTRACTED_PATH, phoneNumber, courseId, fileId + ".zip"));
+                        Directory.Delete(Path.Combine(BASE_EXTRACTED_PATH, phoneNumber, courseId, fileId + ".zip"), true);
                     }
 
                     if (Directory.Exists(Path.Combine(BASE_EXTRACTED_PATH, phoneNumber, courseId, fileId ?? "")))

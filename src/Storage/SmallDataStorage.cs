@@ -1,35 +1,32 @@
 using System;
+using System.Threading.Tasks;
 using Microsoft.Maui.Storage;
 
 namespace LantaVia.Storage
 {
     /// <summary>
-    /// A plain Preferences store, apart from SecureStorage. ClearStorage here does not touch the
-    /// secure values, and the reverse holds too.
+    /// A plain Preferences store, apart from SecureStorage, but for the token, which is kept in
+    /// SecureStorage. ClearStorage here clears the preferences and that token.
     /// </summary>
     public class SmallDataStorage
     {
         public void ClearStorage()
         {
             Preferences.Clear();
+            SecureStorage.Remove("AuthToken");
         }
 
-        public string? GetToken()
+        public async Task<string?> GetToken()
         {
-            // The ContainsKey check tells "never stored" (null) apart from an empty token that was
-            // stored.
-            if (Preferences.ContainsKey("AuthToken"))
-            {
-                return Preferences.Get("AuthToken", string.Empty);
-            }
-            return null;
+            // Null when no token was ever stored.
+            return await SecureStorage.GetAsync("AuthToken");
         }
 
-        public bool StoreToken(string Token)
+        public async Task<bool> StoreToken(string Token)
         {
             try
             {
-                Preferences.Set("AuthToken", Token);
+                await SecureStorage.SetAsync("AuthToken", Token);
                 return true;
             }
             catch (Exception ex)

@@ -124,11 +124,15 @@ public class DownloadsTests : AppTest
     {
         await OpenCourse();
         await DownloadVideo();
+        // A video extracted into a folder named after its zip goes with it.
+        Directory.CreateDirectory(Chunks + ".zip");
+        File.WriteAllText(Path.Combine(Chunks + ".zip", "video.mp4"), "frames");
         App.Dialogs.AlertAnswers.Enqueue(true);
         Tap("deleteButton", RowOf("Course Orientation"));
         await Until(() => !Directory.Exists(Chunks) && Shown("downloadButton", "Course Orientation"));
         await Quiet();
         Assert.DoesNotContain(await Rows(App), r => r.Id == "i205");
+        Assert.False(Directory.Exists(Chunks + ".zip"));
     }
 
     [Fact]
@@ -145,6 +149,23 @@ public class DownloadsTests : AppTest
         await Until(() => Shown("downloadButton", "Harappan Civilisation"));
         await DownloadVideo("Harappan Civilisation");
         Assert.Equal(3, Directory.GetFiles(Path.Combine(DataDir, "LorveRixExtracted", Phone, "c101", "i203")).Length);
+    }
+
+    [Fact]
+    public async Task A_chunk_that_times_out_on_the_last_mirror_is_retried_and_the_video_completes()
+    {
+        int served = 0;
+        Server.BeforeChunk = p => p.EndsWith("chunk001.bin") && Interlocked.Increment(ref served) == 1 ? Task.Delay(16000) : Task.CompletedTask;
+        try
+        {
+            await OpenCourse();
+            // The unreachable mirror goes first, so the stalled server is the last one tried.
+            App.Services.GetRequiredService<IUserInfoContainer>().updateMirrorTestInfo(new MirrorTestInfo { BestUrl = "https://127.0.0.1:1/mirror/speedtest.bin" });
+            Tap("downloadButton", RowOf("Course Orientation"));
+            await Until(() => Shown("downloadedLabel", "Course Orientation"), 40000);
+            Assert.Equal(2, Directory.GetFiles(Chunks).Length);
+        }
+        finally { Server.BeforeChunk = null; }
     }
 
     [Fact]
@@ -196,6 +217,27 @@ public class DownloadsTests : AppTest
         App.Dialogs.AlertAnswers.Enqueue(true);
         Tap("Delete", RowOf("Syllabus.pdf"));
         await Until(() => !File.Exists(ProcessedPdf) && Shown("Download", "Syllabus.pdf"));
+    }
+
+    [Fact]
+    public async Task A_paused_study_material_resumed_from_a_server_that_ignores_the_range_is_saved_whole()
+    {
+        await OpenCourse();
+        Server.Uploads["notes"] = new Upload { Slot = "notes", Data = Blobs.Pdf("Long notes", 60), ContentType = "application/pdf" };
+        var vm = Vm;
+        vm.CourseDetailsList.Single(i => i.Id == "i305").Data.Files[0].File_url = $"https://{Server.Host}/uploads/notes";
+        var running = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var paused = new ManualResetEventSlim();
+        // The first bytes are held until the student has paused.
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.DownloadingStatus) && vm.DownloadingStatus == Downloader.DownloadStatus.Running && running.TrySetResult()) paused.Wait(5000); };
+        Tap("Download", RowOf("Syllabus.pdf"));
+        await running.Task;
+        Tap("pauseButton");
+        paused.Set();
+        await Quiet();
+        Tap("resumeButton");
+        await Until(() => File.Exists(ProcessedPdf));
+        Assert.Equal(60, PdfSharp.Pdf.IO.PdfReader.Open(ProcessedPdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import).PageCount);
     }
 
     [Fact]

@@ -54,6 +54,23 @@ public class CoursesTests : AppTest
     }
 
     [Fact]
+    public async Task A_course_sent_without_a_title_leaves_the_search_and_comes_back_after_it()
+    {
+        var course = Server.Courses["c103"];
+        var title = course["title"]!.DeepClone();
+        course.Remove("title");
+        try
+        {
+            await OpenCourses();
+            Type("searchBarEntry", "csat");
+            Assert.Contains("courseList 1 rows", App.Show());
+            Type("searchBarEntry", "");
+            Assert.Contains("courseList 3 rows", App.Show());
+        }
+        finally { course["title"] = title; }
+    }
+
+    [Fact]
     public async Task Tapping_a_course_opens_its_details()
     {
         await OpenCourse(2, "CSAT Crash Course");

@@ -57,9 +57,9 @@ namespace LantaVia.ApiService.NetworkModels
         {
             // A non-CoursesModel argument throws InvalidCastException instead of returning false.
             var course = (CoursesModel)obj;
-            // A null Title on this instance throws; two courses match only when both Title and Id
+            // A missing Title counts as empty; two courses match only when both Title and Id
             // agree.
-            if (this.Title.Equals(course?.Title ?? ""))
+            if ((this.Title ?? "").Equals(course?.Title ?? ""))
             {
                 return this.Id.Equals(course?.Id);
             }

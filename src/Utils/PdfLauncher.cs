@@ -195,7 +195,7 @@ namespace LantaVia.Utils
 
         private static System.Drawing.Bitmap CreateImageFromText(string text)
         {
-            System.Drawing.Font font = new Font("Arial", 48, FontStyle.Bold, GraphicsUnit.Point);
+            using System.Drawing.Font font = new Font("Arial", 48, FontStyle.Bold, GraphicsUnit.Point);
             using (Bitmap bmp = new Bitmap(1, 1))
             using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bmp))
             {
@@ -370,10 +370,11 @@ namespace LantaVia.Utils
 
             // Use MemoryStream to convert byte array to Bitmap
             using (var stream = new MemoryStream(byteArray))
+            using (var source = new Bitmap(stream))
             {
-                // The Bitmap is created from a stream that is disposed here. GDI+ normally needs
-                // its source stream to stay open, so later use of this Bitmap can fail.
-                return new Bitmap(stream);
+                // GDI+ needs a Bitmap's source stream to stay open, so the image is copied into a
+                // Bitmap of its own before the stream is disposed here.
+                return new Bitmap(source);
             }
         }
 
@@ -431,7 +432,7 @@ namespace LantaVia.Utils
             {
                 if(userInfo?.wm_qr_img_url is not null)
                 {
-                    var imgFromUrl = ByteArrayToBitmap(await PdfRasterizer.imageDownloaderByte(userInfo.wm_qr_img_url));
+                    using var imgFromUrl = ByteArrayToBitmap(await PdfRasterizer.imageDownloaderByte(userInfo.wm_qr_img_url));
 
                     // The QR is redrawn at three times its size with nearest-neighbour scaling, so
                     // module edges stay sharp instead of blurring. For a Width of 100 this gives a
@@ -485,7 +486,7 @@ namespace LantaVia.Utils
                                                 // the page width and Left percent; the call below
                                                 // passes them in X, Y order.
                                                 double bottomRightX = page.Height.Point * (qrText.Top / 100.0)- imageHeight*2 - 5; // 5 points margin from right
-                                                double bottomRightY = page.Width.Point * (qrText.Left / 100.0) - imageWidth - 5; // 5 points margin from bottom
+                                                double bottomRightY = page.Width.Point * (qrText.Left / 100.0) - imageWidth*2 - 5; // 5 points margin from bottom
 
                                                 gfx.DrawImage(image, bottomRightY, bottomRightX, imageWidth*2, imageHeight*2);
                                                 
@@ -506,8 +507,6 @@ namespace LantaVia.Utils
                                 using (var outputStream = new MemoryStream())
                                 {
                                     document.Save(outputStream);
-                                    // The downloaded bitmap is disposed only on this success path.
-                                    imgFromUrl.Dispose();
                                     return outputStream.ToArray();
                                 }
                             }
@@ -524,7 +523,7 @@ namespace LantaVia.Utils
             {
                 if (userInfo?.wm_br_img_url is not null)
                 {
-                    var imgFromUrl = ByteArrayToBitmap(await PdfRasterizer.imageDownloaderByte(userInfo.wm_br_img_url));
+                    using var imgFromUrl = ByteArrayToBitmap(await PdfRasterizer.imageDownloaderByte(userInfo.wm_br_img_url));
 
                     using (MemoryStream ms = new MemoryStream())
                     {

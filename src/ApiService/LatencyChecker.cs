@@ -17,10 +17,10 @@ public class LatencyChecker
     /// </summary>
     private static readonly List<string> _logBuffer = new();
     /// <summary>
-    /// One static client serves every instance; its Timeout is set once, as HttpClient allows no
-    /// change after its first request.
+    /// Each instance has its own client; its Timeout is set once, as HttpClient allows no change
+    /// after its first request.
     /// </summary>
-    private static readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(10) };
+    private readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     private readonly IUserInfoContainer _userInfoContainer;
 
@@ -357,8 +357,7 @@ public class LatencyChecker
     }
 
     /// <summary>
-    /// This disposes the shared static client, so any other instance that still exists can no
-    /// longer send requests.
+    /// This disposes only this instance's client; other instances keep sending requests.
     /// </summary>
     public void Dispose()
     {

@@ -141,7 +141,7 @@ DatabaseFactory factory)
     {
         try
         {
-            Ping ping = new Ping();
+            using Ping ping = new Ping();
             PingReply reply = ping.Send(hostNameOrAddress, 1000);
             return reply.Status == IPStatus.Success;
         }
@@ -168,7 +168,7 @@ DatabaseFactory factory)
             var cookieWindow =
                 new Microsoft.Maui.Controls.Window(page) { Height = 1, Width = 1, };
 
-            webView.BackgroundColor = Colors.White;
+            webView.BackgroundColor = Microsoft.Maui.Graphics.Colors.White;
             // White default background avoids a dark flash in the tiny window while the browser
             // starts.
             webView.HandlerChanged += (s, e) =>

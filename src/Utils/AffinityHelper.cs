@@ -18,7 +18,7 @@ public static class AffinityHelper
 
     private const uint WDA_NONE = 0x00000000;
     private const uint WDA_MONITOR = 0x00000001;
-    private const uint WDA_EXCLUDEFROMCAPTURE = 0x00000003;
+    private const uint WDA_EXCLUDEFROMCAPTURE = 0x00000011;
 
     public static void SetDisplayAffinity(
         this Microsoft.UI.Xaml.Window window,

@@ -74,7 +74,7 @@ public class CourseApiService
 				ErrorResponse errorResponse = obj;
 				// The first server error description is used if there is one, otherwise the
 				// default text. GetLogoutMessage may then change it based on the response.
-				return Resource<FileDownloadModel>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "something went wrong"));
+				return Resource<FileDownloadModel>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "something went wrong"));
 			}
 			// Reached only when the status was successful but the body deserialized to null.
 			return Resource<FileDownloadModel>.Error(data, "something went wrong");
@@ -109,7 +109,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<CoursesList>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "something went wrong"));
+				return Resource<CoursesList>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "something went wrong"));
 			}
 			return Resource<CoursesList>.Error(data, "something went wrong");
 		}
@@ -148,7 +148,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<CourseDetailsModel>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "something went wrong"));
+				return Resource<CourseDetailsModel>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "something went wrong"));
 			}
 			return Resource<CourseDetailsModel>.Error(data, "something went wrong");
 		}
@@ -185,7 +185,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<CourseItemExpiryExtensionStatus>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "something went wrong"));
+				return Resource<CourseItemExpiryExtensionStatus>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "something went wrong"));
 			}
 			return Resource<CourseItemExpiryExtensionStatus>.Error(data, "something went wrong");
 		}
@@ -220,7 +220,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<ExtendCourseItemAccessReply>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "something went wrong"));
+				return Resource<ExtendCourseItemAccessReply>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "something went wrong"));
 			}
 			return Resource<ExtendCourseItemAccessReply>.Error(data, "something went wrong");
 		}
@@ -256,7 +256,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<GenerateMetadataResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "something went wrong"));
+				return Resource<GenerateMetadataResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "something went wrong"));
 			}
 			return Resource<GenerateMetadataResponse>.Error(data, "something went wrong");
 		}
@@ -288,7 +288,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<GenerateMetadataResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "something went wrong"));
+				return Resource<GenerateMetadataResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "something went wrong"));
 			}
 			return Resource<GenerateMetadataResponse>.Error(data, "something went wrong");
 		}
@@ -323,7 +323,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<MainsTestPracticeModel>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "something went wrong"));
+				return Resource<MainsTestPracticeModel>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "something went wrong"));
 			}
 			return Resource<MainsTestPracticeModel>.Error(data, "something went wrong");
 		}
@@ -373,7 +373,7 @@ public class CourseApiService
 				ErrorResponse errorResponse = obj;
 				// The upload path uses its own default message when the server gives no
 				// description.
-				return Resource<UploadMainsPracticeResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "file upload failed"));
+				return Resource<UploadMainsPracticeResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "file upload failed"));
 			}
 			return Resource<UploadMainsPracticeResponse>.Error(data, "file upload failed");
 		}
@@ -409,7 +409,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<GenericSuccessResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "deleting file failed"));
+				return Resource<GenericSuccessResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "deleting file failed"));
 			}
 			return Resource<GenericSuccessResponse>.Error(data, "deleting file failed");
 		}
@@ -444,7 +444,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<McqTestList>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "something went wrong"));
+				return Resource<McqTestList>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "something went wrong"));
 			}
 			return Resource<McqTestList>.Error(data, "something went wrong");
 		}
@@ -480,7 +480,7 @@ public class CourseApiService
 				await obj.HandlePreconditionFailed();
 				HttpResponseMessage arg = httpResponse;
 				ErrorResponse errorResponse = obj;
-				return Resource<GenericSuccessResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.First() ?? "deleting file failed"));
+				return Resource<GenericSuccessResponse>.Error(data, HttpExtenstions.GetLogoutMessage(arg, errorResponse?.Error_description?.FirstOrDefault() ?? "deleting file failed"));
 			}
 			return Resource<GenericSuccessResponse>.Error(data, "deleting file failed");
 		}

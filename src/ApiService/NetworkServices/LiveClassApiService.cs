@@ -53,7 +53,7 @@ public class LiveClassApiService
             return Resource<LiveClassList>.Error(
                 list,
                 response.GetLogoutMessage(
-                    errorResponse.Error_description?.First() ?? "something went wrong"
+                    errorResponse.Error_description?.FirstOrDefault() ?? "something went wrong"
                 )
             );
         }

@@ -380,7 +380,7 @@ public static async Task<CascadingConnectivityResult> IsInternetReachableCascadi
         try
         {
             // Cancel after timeout
-            var cts = new CancellationTokenSource(timeout);
+            using var cts = new CancellationTokenSource(timeout);
             
             // Resolve a reliable host
             var addresses = await Dns.GetHostAddressesAsync("www.google.com", cts.Token);

@@ -84,8 +84,7 @@ public class ConnectivityStep
     public DateTime StartTime { get; set; }
     public DateTime EndTime { get; set; }
     /// <summary>
-    /// Skipped steps, and steps still running, never get an EndTime, so their Duration is measured
-    /// against DateTime's default and comes out as a large negative value.
+    /// Skipped steps, and steps still running, have no EndTime yet, so their Duration is zero.
     /// </summary>
-    public TimeSpan Duration => EndTime - StartTime;
+    public TimeSpan Duration => EndTime == default ? TimeSpan.Zero : EndTime - StartTime;
 }

@@ -48,8 +48,8 @@ public class CustomWindow
     }
 
     /// <summary>
-    /// Any failure, such as a process already gone or access denied, is swallowed and the remaining
-    /// kinds are skipped.
+    /// Any failure, such as a process already gone or access denied, is swallowed; a viewer or player
+    /// that cannot be killed does not stop the others or the live-class kill.
     /// </summary>
     public void CloseChildProcesses()
     {
@@ -62,7 +62,7 @@ public class CustomWindow
                 foreach (var process in pdfiumViewerProcesses)
                 {
                     // Viewer processes are not awaited after Kill.
-                    process.Kill();
+                    try { process.Kill(); } catch { /* ignore */ }
                 }
             }
 
@@ -72,9 +72,8 @@ public class CustomWindow
             {
                 foreach (var process in mettsProcesses)
                 {
-                    process.Kill();
                     // Each player process is waited on until it has exited.
-                    process.WaitForExit();
+                    try { process.Kill(); process.WaitForExit(); } catch { /* ignore */ }
                 }
             }
 

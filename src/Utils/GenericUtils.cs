@@ -13,7 +13,8 @@ namespace LantaVia.Utils
 
         /// <summary>
         /// Kills every viewer and player process, but only the first live-class process whose name
-        /// contains the constant. The first failure stops the rest.
+        /// contains the constant. A viewer or player that cannot be killed is reported and the rest
+        /// are still killed.
         /// </summary>
         public static void CloseChildProcesses()
         {
@@ -21,14 +22,14 @@ namespace LantaVia.Utils
                 Process[] viewerProcesses = Process.GetProcessesByName(AppConstants.VIEWER_NAME);
                 if(viewerProcesses.Length > 0){
                     foreach(Process process in viewerProcesses){
-                        process.Kill();
+                        try { process.Kill(); } catch (Exception ex) { Console.Write(ex.Message); }
                     }
                 }
                 Process[] playerProcesses = Process.GetProcessesByName(AppConstants.PLAYER_NAME);
                 if(playerProcesses.Length > 0)
                 {
                     foreach (Process process in playerProcesses){
-                        process.Kill();
+                        try { process.Kill(); } catch (Exception ex) { Console.Write(ex.Message); }
                     }
                 }
                 var processes = Process.GetProcesses();

@@ -331,12 +331,14 @@ public static async Task<CascadingConnectivityResult> IsInternetReachableCascadi
         if (!options.AdaptiveSkipping)
             return;
             
-        _testFailureCount[testType] = _testFailureCount.GetValueOrDefault(testType, 0) + 1;
+        lock (_testFailureCount)
+            _testFailureCount[testType] = _testFailureCount.GetValueOrDefault(testType, 0) + 1;
     }
 
     private static void ResetFailureCount(string testType)
     {
-        _testFailureCount.Remove(testType);
+        lock (_testFailureCount)
+            _testFailureCount.Remove(testType);
     }
 
     private static async Task<HttpTestResult> TestHttpEndpoints(List<string> urls, TimeSpan timeout)

@@ -706,6 +706,7 @@ namespace LantaVia.Utils
         {
             using var ms = new MemoryStream();
             bmp.Save(ms, ImageFormat.Png);
+            ms.Position = 0;
             var ximage = XImage.FromStream(ms);
 
             var page = doc.AddPage();

@@ -23,14 +23,14 @@ public partial class NoticeBoardViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Decodes URL escapes first and then HTML entities, and turns invisible space characters into
-    /// spaces so the whitespace removal below also strips them.
+    /// Decodes HTML entities (URL escapes and plus signs are kept, so the query stays as sent), and
+    /// turns invisible space characters into spaces so the whitespace removal below also strips them.
     /// </summary>
     string SanitizeUrl(string rawUrl)
     {
         if (string.IsNullOrWhiteSpace(rawUrl)) return string.Empty;
 
-        var decoded = System.Net.WebUtility.HtmlDecode(System.Net.WebUtility.UrlDecode(rawUrl))
+        var decoded = System.Net.WebUtility.HtmlDecode(rawUrl)
             .Replace('\u00A0', ' ')   // &nbsp;
             .Replace('\u200B', ' ')   // zero width space
             .Replace('\uFEFF', ' ')   // BOM

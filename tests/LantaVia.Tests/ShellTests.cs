@@ -299,14 +299,25 @@ public class ShellTests : AppTest
 
     // Job 14
     [Fact]
-    public async Task Notice_board_opens_an_announcements_link_and_Home_shows_the_dashboard()
+    public async Task Notice_board_opens_an_announcements_link_as_given_and_Home_shows_the_dashboard()
     {
-        await SignIn();
-        await UntilPage<Courses>();
-        await GoTo("//NoticeBoard");
-        await UntilPage<NoticeBoard>();
-        Tap("Open Link", 1);
-        await Until(() => App.Opened.Uris.Contains(Server.BaseUrl + "notices/new-batch/"));
+        var notice = Server.Seed["announcements"]![1]!;
+        var link = notice["details"]!.GetValue<string>();
+        var query = Server.BaseUrl + "notices/search/?q=gs%26csat+2026";
+        notice["details"] = query;
+        try
+        {
+            await SignIn();
+            await UntilPage<Courses>();
+            await GoTo("//NoticeBoard");
+            await UntilPage<NoticeBoard>();
+            Tap("Open Link", 1);
+            await Until(() => App.Opened.Uris.Contains(Server.BaseUrl + "notices/new-batch/"));
+            Tap("Open Link", 2);
+            await Until(() => App.Opened.Uris.Count == 2);
+            Assert.Equal(query, App.Opened.Uris.Last());
+        }
+        finally { notice["details"] = link; }
 
         await GoTo("//Home");
         await UntilPage<Home>();

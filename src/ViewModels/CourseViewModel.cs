@@ -94,6 +94,9 @@ namespace LantaVia.ViewModels
                     }
                     LiveClassOriginalList = tempLiveClassCollection;
                 }
+                // A search still in the box is applied again to the reloaded lists.
+                if (!string.IsNullOrWhiteSpace(CourseSearch))
+                    OnCourseSearchChanged(CourseSearch, CourseSearch);
                 PageLoadingStatus = Status.Success.ToString();
 
                 //Let our view know that our live class list is updated.
@@ -109,6 +112,11 @@ namespace LantaVia.ViewModels
             {
                 // The status becomes Error only after the user closes the alert.
                 await Shell.Current.DisplayAlert("Error", coursesList.Message, "OK");
+                PageLoadingStatus = Status.Error.ToString();
+            }
+            else
+            {
+                // A masked error (its own page is shown instead) or a reply without data.
                 PageLoadingStatus = Status.Error.ToString();
             }
         }

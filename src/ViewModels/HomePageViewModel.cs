@@ -20,6 +20,7 @@ namespace LantaVia.ViewModels
         private readonly HomePageApiService homePageService;
         private readonly LoginAndAuthService authService;
         private IDataAccessLayer db;
+        private readonly Task dbSetup;
 
         public HomePageViewModel(HomePageApiService homePageService,
             LoginAndAuthService authService,
@@ -28,23 +29,21 @@ namespace LantaVia.ViewModels
         {
             this.homePageService = homePageService;
             this.authService = authService;
-            // setupDatabase is async void and not awaited, so db may still be null if GetUserInfo
-            // runs right after construction.
-            setupDatabase(factory);
+            // The setup is kept so GetUserInfo waits for db before it saves.
+            dbSetup = setupDatabase(factory);
         }
 
         /// <summary>
-        /// Exceptions thrown here cannot be caught by the caller because the method is async void.
+        /// Exceptions thrown here reach whoever awaits the returned task (GetUserInfo).
         /// </summary>
-        public async void setupDatabase(DatabaseFactory factory)
+        public async Task setupDatabase(DatabaseFactory factory)
         {
             db = await factory.GetDatabaseInstance(null, null);
         }
 
         public async Task GetDashboardData()
         {
-            // IsPageLoading is reset only on success or on an error result; any other status
-            // leaves the loading indicator on.
+            // IsPageLoading is reset on every outcome; only an unmasked error shows an alert.
             IsPageLoading = true;
             var dashboardData = await homePageService.GetDashboardData();
             if (dashboardData.Status == Status.Success && dashboardData.Data != null)
@@ -79,6 +78,10 @@ namespace LantaVia.ViewModels
                 await Shell.Current.DisplayAlert("Error", dashboardData.Message, "OK");
                 IsPageLoading = false;
             }
+            else
+            {
+                IsPageLoading = false;
+            }
         }
 
         public async Task GetUserInfo()
@@ -88,6 +91,7 @@ namespace LantaVia.ViewModels
             // Personal info is saved locally only when the call succeeded and returned data.
             if (userInfo != null && personalDataRes.Status == Status.Success)
             {
+                await dbSetup;
                 await db.SavePersonalInfoAsync(userInfo);
             }
         }

@@ -60,8 +60,8 @@ public partial class VersionControlViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Phone number and ck are stored only on a successful response. The database save still runs
-    /// on failure and dereferences userInfo, so a null Data throws.
+    /// Phone number and ck are stored, and the profile saved, only on a successful response; a
+    /// failed request returns false.
     /// </summary>
     public async Task<bool> FetchUserInfo()
     {
@@ -77,7 +77,7 @@ public partial class VersionControlViewModel : ObservableObject
             }
         }
 
-        if (_databaseFactory != null)
+        if (_databaseFactory != null && userInfo != null && result.Status == Status.Success)
         {
             // The database instance is keyed by mobile and ck, so they must be present in the
             // response.

@@ -119,7 +119,7 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
             return !((CourseItemExtensionStatus?.Expiry_extend_request_detail?.Expiry_extend_request
                           ?.Status ?? Status.None.ToString()) is "REQUESTED" or "APPROVED" ||
                      (CourseItemExtensionStatus?.Expiry_extend_request_detail
-                         .Has_expiry_extend_request_exhausted ?? false));
+                         ?.Has_expiry_extend_request_exhausted ?? false));
         }
     }
 
@@ -332,8 +332,8 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
     }
 
     /// <summary>
-    /// Raised by the downloader, so the alert is posted to the main thread; the handler is detached
-    /// right away without waiting for the alert.
+    /// Raised by the downloader, so the alert is posted to the main thread; the progress and failure
+    /// handlers are detached right away without waiting for the alert.
     /// </summary>
     private void VideoDownloadFailed(object? sender, DownloadFailedEventArgs e)
     {
@@ -345,6 +345,7 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
                     "Download failed, please check your internet connection!", "OK");
                 return;
             });
+                downloader.DownloadProgressChanged -= ProgressChanged;
                 downloader.DownloadFailed -= VideoDownloadFailed;
                 WeakReferenceMessenger.Default.Send(new DownloadCompleteMessage
                 {
@@ -1181,6 +1182,8 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
         }
         catch (Exception e)
         {
+            logger.LogError(e, ": error in getting mains practice details");
+            await Shell.Current.DisplayAlert("Message", e.Message, "OK");
         }
     }
 

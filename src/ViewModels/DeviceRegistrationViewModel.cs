@@ -259,12 +259,16 @@ public partial class DeviceRegistrationViewModel : ObservableObject
         }
         catch (Exception e)
         {
-            // Only an exception whose message names the "///MainPage" route is handled by retrying
-            // navigation with that route; any other failure is swallowed.
+            // An exception whose message names the "///MainPage" route is handled by retrying
+            // navigation with that route; any other failure is shown.
             if (e.Message.Contains("///MainPage"))
             {
                 Console.WriteLine(e.Message);
                 await Shell.Current.GoToAsync("///MainPage");
+            }
+            else
+            {
+                await Shell.Current.DisplayAlert("Warning", e.Message, "OK");
             }
         }
     }
@@ -283,7 +287,8 @@ public partial class DeviceRegistrationViewModel : ObservableObject
             return;
         }
 
-        // An already-open loading popup is closed, then a new one is shown for this request.
+        // An already-open loading popup is closed, then a new one is shown for this request; each
+        // request clears the field once it has closed its popup.
         if (popup != null)
         {
             popup.Close();
@@ -298,8 +303,9 @@ public partial class DeviceRegistrationViewModel : ObservableObject
         try
         {
             var response = await service.UnRegisterDevice(requestModel);
-            // The popup is closed only after a response; if the call throws it stays open.
+            // The popup is closed after a response, or in the catch if the call throws.
             popup.Close();
+            popup = null;
             if (response.Status == Status.Success)
             {
                 await Shell.Current.GoToAsync("//DeviceRegistration", false);
@@ -312,9 +318,16 @@ public partial class DeviceRegistrationViewModel : ObservableObject
         }
         catch (Exception exception)
         {
+            popup?.Close();
+            popup = null;
             if (exception.Message.Contains("///DeviceRegistration"))
             {
                 await Shell.Current.GoToAsync("///DeviceRegistration", false);
+            }
+            else
+            {
+                await
+                    Shell.Current.DisplayAlert("Warning", exception.Message, "Ok");
             }
         }
 
@@ -344,6 +357,7 @@ public partial class DeviceRegistrationViewModel : ObservableObject
         {
             var response = await service.SwitchDevice(requestModel);
             popup.Close();
+            popup = null;
             if (response.Status == Status.Success)
             {
                 await Shell.Current.GoToAsync($"{AppConstants.COURSE_ROUTE}");
@@ -354,9 +368,12 @@ public partial class DeviceRegistrationViewModel : ObservableObject
                     Shell.Current.DisplayAlert("Warning", response.Message, "Ok");
             }
         }
-        catch (Exception)
+        catch (Exception exception)
         {
-
+            popup?.Close();
+            popup = null;
+            await
+                Shell.Current.DisplayAlert("Warning", exception.Message, "Ok");
         }
 
     }

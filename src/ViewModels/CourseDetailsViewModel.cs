@@ -116,10 +116,10 @@ public partial class CourseDetailsViewModel : ObservableObject, IErrorLogReporte
     {
         get
         {
-            return !((CourseItemExtensionStatus?.Expiry_extend_request_detail?.Expiry_extend_request
+            return (CourseItemExtensionStatus?.Expiry_extend_request_detail?.Expiry_extend_request
                           ?.Status ?? Status.None.ToString()) is "REQUESTED" or "APPROVED" ||
                      (CourseItemExtensionStatus?.Expiry_extend_request_detail
-                         ?.Has_expiry_extend_request_exhausted ?? false));
+                         ?.Has_expiry_extend_request_exhausted ?? false);
         }
     }
 

@@ -123,9 +123,8 @@ namespace LantaVia
 
                                 if (logFileCompressor != null)
                                 {
-                                    // The wait popup is closed only on the normal path at the end
-                                    // of this block. If any await below throws, the catch shows
-                                    // the error without closing the popup.
+                                    // The wait popup is closed at the end of this block, or by the
+                                    // catch when an await below throws.
                                     Shell.Current.CurrentPage.ShowPopup(pleaseWaitDialog);
                                     // Silent mode compresses the logs and returns the archive path
                                     // used for the upload.

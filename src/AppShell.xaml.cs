@@ -123,6 +123,7 @@ public partial class AppShell : Shell
                     var resourcee = await userLogApiService.PostUserLog(userLog);
                 }
             }
+        }
             // Loading is checked again because it can change during the awaits above.
             if (Loading is false)
             {
@@ -135,7 +136,6 @@ public partial class AppShell : Shell
                     Loading = false;
                 }
             }
-        }
             defaultValue = true;
         }
     }

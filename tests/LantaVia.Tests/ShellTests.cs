@@ -74,7 +74,7 @@ public class ShellTests : AppTest
 
     // Job 6
     [Fact]
-    public async Task First_menu_tap_posts_the_visit_log_uploads_its_zip_and_refreshes_the_config_once()
+    public async Task First_menu_tap_posts_the_visit_log_uploads_its_zip_and_every_tap_refreshes_a_config_that_is_due()
     {
         await SignIn();
         await UntilPage<Courses>();
@@ -99,6 +99,11 @@ public class ShellTests : AppTest
         TapMenu("My Account");
         await UntilPage<MyAccount>();
         Assert.Single(Server.UserLogs.Keys.Except(before));
+
+        // A config that is due again, as after a refresh that failed, is refreshed on the next tap.
+        Nav.AppConfig!.LastRefreshed = null;
+        TapMenu("Notice Board");
+        await Until(() => Nav.AppConfig!.LastRefreshed != null);
     }
 
     // Job 7

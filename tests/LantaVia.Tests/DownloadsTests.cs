@@ -1,5 +1,7 @@
+using CommunityToolkit.Maui.Views;
 using LantaVia.ApiService.NetworkModels;
 using LantaVia.Factory;
+using LantaVia.Popups;
 using LantaVia.Host;
 using LantaVia.Storage;
 using LantaVia.Storage.OnlyDbModels;
@@ -120,6 +122,28 @@ public class DownloadsTests : AppTest
     }
 
     [Fact]
+    public async Task A_quick_second_tap_on_download_starts_no_second_download_or_popup()
+    {
+        await OpenCourse();
+        var popups = new List<Popup>();
+        void Record(Popup p) { if (p is DownloadingPopup) popups.Add(p); }
+        PopupHost.Shown += Record;
+        try
+        {
+            var row = RowOf("Course Orientation");
+            Server.Gate.Wait(); // a slow server: the first tap is still waiting when the second comes
+            Tap("downloadButton", row);
+            Tap("downloadButton", row);
+            Server.Gate.Release();
+            await Until(() => Shown("downloadedLabel", "Course Orientation"));
+            await Quiet();
+        }
+        finally { PopupHost.Shown -= Record; }
+        Assert.Single(popups);
+        Assert.Empty(PopupHost.Open);
+    }
+
+    [Fact]
     public async Task Job28_deleting_a_video_removes_its_chunks_and_its_row()
     {
         await OpenCourse();
@@ -189,6 +213,24 @@ public class DownloadsTests : AppTest
     }
 
     [Fact]
+    public async Task A_study_material_that_cannot_be_read_shows_the_alert_and_closes_the_wait_popup()
+    {
+        var pdf = Server.Pdfs["sm-305"];
+        Server.Pdfs["sm-305"] = new byte[pdf.Length];
+        try
+        {
+            await OpenCourse();
+            Tap("Download", RowOf("Syllabus.pdf"));
+            await Until(() => Shown("Open", "Syllabus.pdf"));
+            await Quiet();
+            Tap("Open", RowOf("Syllabus.pdf"));
+            await Until(() => LastAlert().Contains("some issue while launching pdf"));
+            Assert.DoesNotContain(PopupHost.Open, p => p is ExtractingPopup);
+        }
+        finally { Server.Pdfs["sm-305"] = pdf; }
+    }
+
+    [Fact]
     public async Task Job31_deleting_a_study_material_removes_the_file_and_shows_it_not_downloaded()
     {
         await OpenCourse();
@@ -210,6 +252,7 @@ public class DownloadsTests : AppTest
         await Until(() => LastAlert().Contains("Download failed") && Shown("Download", "Syllabus.pdf"));
 
         file.Alternate_file_url_list = [primary];
+        await Task.Delay(1000); // a user reads the alert before tapping again
         await DownloadPdf();
     }
 

@@ -14,7 +14,8 @@ public partial class CourseDetails : ContentPage
     {
         /// <summary>
         /// Tap handler for a lecture. As an async void event handler, any exception that escapes
-        /// would go unobserved, so the whole body is wrapped and failures are only logged.
+        /// would go unobserved, so the whole body is wrapped; a failure closes the extracting popup
+        /// and is logged.
         /// </summary>
         public async void ProcessForVideoLaunch(object sender, EventArgs e)
         {
@@ -90,8 +91,8 @@ public partial class CourseDetails : ContentPage
                         {
                             await Shell.Current.DisplayAlert("Warning", "Extraction Failed! Please send logs to team.", "cancel");
                         }
-                        // The popup is closed on both the success and failure branches, but not
-                        // when an exception skips ahead to the catch.
+                        // The popup is closed on both the success and failure branches, and by the
+                        // catch when an exception skips ahead to it.
                         extractingPopup?.Close();
                     }
                     else
@@ -102,6 +103,7 @@ public partial class CourseDetails : ContentPage
             }
             catch (Exception ex)
             {
+                extractingPopup?.Close();
                 logger.LogWarning(ex, "Error: while opening video");
             }
         }
@@ -165,8 +167,8 @@ public partial class CourseDetails : ContentPage
             }
             catch (Exception ex)
             {
-                // Errors are reported, shown to the student and logged. The popup is not closed on
-                // this path.
+                // The popup is closed, then errors are reported, shown to the student and logged.
+                extractingPopup?.Close();
                 await viewModel.sendErrorEvents("error on OpenPdf:CourseDetails.xaml.cs", ex?.StackTrace?.ToString() ?? "No stack trace generated", ex.Message);
                 await Shell.Current.DisplayAlert("Alert", "some issue while launching pdf", "Cancel");
                 logger.LogCritical(ex, ":issue while opening pdf");

@@ -388,12 +388,10 @@ public partial class CourseDetails : ContentPage
 
     private async void OnDownloadButtonClicked(object? sender, EventArgs e)
     {
-        // Milliseconds here are only the 0–999 component of the current second, so the difference
-        // always lies between -999 and 999. With lastClicked at 0, a reading of 400 gives -400,
-        // which is above -1000, so the click passes and 400 is stored.
-        if(lastClicked - DateTime.Now.Millisecond>-1000)
+        // Debounce: a tap within one second (1000 ms) of the last one that passed is dropped.
+        if(lastClicked - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()<=-1000)
         {
-            lastClicked = DateTime.Now.Millisecond;
+            lastClicked = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
         else
         {

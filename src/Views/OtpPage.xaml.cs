@@ -100,6 +100,11 @@ public partial class OtpPage : ContentPage
 
         } catch(Exception ex)
         {
+            // A failed request releases the popup and the flag, so a later tap can retry.
+            Dispatcher.Dispatch(
+                () => Popup.Close()
+            );
+            isLoaidng = false;
             await Shell.Current.DisplayAlert("warning", ex.Message, "");
         }
     }

@@ -95,7 +95,7 @@ public partial class RegisteredDevices
     {
         if (sender is CheckBox myCheckBox)
         {
-            myCheckBox.Loaded -= (s, e) => OnRegisterSwitchLoaded(s, e, node);
+            myCheckBox.Loaded -= OnRegisterCheckBoxLoaded;
             myCheckBox.IsChecked = node.Is_registered;
             // Devices that are not updateable still show their registration state but ignore taps,
             // and get no change handler.

@@ -186,8 +186,9 @@ namespace LantaVia.CustomViews
             if (bindable is CustomSwitch control)
             {
                 // Fires for every IsToggled change, including ones made by a binding or a command,
-                // not only taps.
-                control.UpdateVisualState(animate: true);
+                // not only taps. Only a switch in a window animates: the animation is looked up
+                // through it, so before that the state is applied at once.
+                control.UpdateVisualState(animate: control.Window is not null);
                 control.Toggled?.Invoke(control, new ToggledEventArgs((bool)newValue));
             }
         }

@@ -68,12 +68,12 @@ public class CustomWebViewHandler : WebViewHandler
     {
         try
         {
-            var loginUrl = _infoContainer.getExternalLoginUrl() ?? "";
+            var loginUrl = _infoContainer.getExternalLoginUrl();
             var userInfo = _infoContainer.getUserInfo();
             var startUrl = "https://" + userInfo?.personal_info?.public_domain_url + "/courses/";
 
             var url = args.Uri;
-            var publicUrl = url.Replace(loginUrl, "");
+            var publicUrl = loginUrl is null ? url : url.Replace(loginUrl, "");
 
             var isOnParticularShellPage =
                 Shell.Current.CurrentState.Location.OriginalString.Contains("Store");
@@ -118,15 +118,14 @@ public class CustomWebViewHandler : WebViewHandler
             {
                 var redirectUri = _infoContainer.getExternalUrl();
 
-                await Task.Delay(200);
-
                 // The placeholder strings make these checks fail safely when either URL is null.
                 if (url.Contains(loginUrl ?? "############") &&
                     !url.Contains(redirectUri ?? "#########"))
                 {
-                    // Cancel is set after an await, so WebView2 may already have read the event
-                    // arguments by then.
+                    // Cancel is set before the first await, while WebView2 still reads the event
+                    // arguments.
                     args.Cancel = true;
+                    await Task.Delay(200);
 
                     try
                     {

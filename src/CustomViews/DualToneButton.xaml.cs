@@ -33,8 +33,8 @@ public partial class DualToneButton : ContentView
     }
     public double ButtonHeightRequest
     {
-        get { return (double)GetValue(HeightRequestProperty); }
-        set { SetValue(HeightRequestProperty, value); }
+        get { return (double)GetValue(ButtonHeightRequestProperty); }
+        set { SetValue(ButtonHeightRequestProperty, value); }
     }
 
     public Thickness ButtonPadding

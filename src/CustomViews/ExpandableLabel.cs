@@ -134,7 +134,8 @@ namespace LantaVia.CustomViews
                 typeof(string),
                 typeof(ExpandableLabel),
                 "View More",
-                BindingMode.TwoWay);
+                BindingMode.TwoWay,
+                propertyChanged: OnViewMoreTextChanged);
 
         // BindableProperty for ShowViewMoreButton
         public static readonly BindableProperty ShowViewMoreButtonProperty =
@@ -337,6 +338,14 @@ namespace LantaVia.CustomViews
             if (bindable is ExpandableLabel control)
             {
                 control.UpdatePreviewText();
+            }
+        }
+
+        private static void OnViewMoreTextChanged(BindableObject bindable, object oldValue, object newValue)
+        {
+            if (bindable is ExpandableLabel control)
+            {
+                control._viewMoreButton.Text = control.ViewMoreText;
             }
         }
 

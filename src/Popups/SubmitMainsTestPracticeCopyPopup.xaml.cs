@@ -26,6 +26,7 @@ public partial class SubmitMainsTestPracticeCopyPopup : Popup
 
     private void CloseButtonClicked(object sender, EventArgs e)
     {
+        dialog.TryDispose();
         Close();
     }
 

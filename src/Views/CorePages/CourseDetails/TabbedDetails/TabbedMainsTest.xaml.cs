@@ -61,6 +61,8 @@ public partial class TabbedMainsTest : ContentView
         }
         catch (Exception)
         {
+            webview.IsVisible = false;
+            notingToLoad.IsVisible = true;
         }
     }
 }

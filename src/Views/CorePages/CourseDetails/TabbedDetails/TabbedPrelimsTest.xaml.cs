@@ -47,6 +47,8 @@ public partial class TabbedPrelimsTest : ContentView
             }
         }
         catch (Exception){
+            webview.IsVisible = false;
+            notingToLoad.IsVisible = true;
         }
 }
    

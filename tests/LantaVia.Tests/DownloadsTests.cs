@@ -171,6 +171,7 @@ public class DownloadsTests : AppTest
         mirrors.updateMirrorTestInfo(new MirrorTestInfo { BestUrl = $"https://{Server.Host}/mirror/speedtest.bin" });
         Tap("History");
         await Until(() => Shown("downloadButton", "Harappan Civilisation"));
+        await Task.Delay(1000); // a second download tap within a second of the first is dropped
         await DownloadVideo("Harappan Civilisation");
         Assert.Equal(3, Directory.GetFiles(Path.Combine(DataDir, "LorveRixExtracted", Phone, "c101", "i203")).Length);
     }
